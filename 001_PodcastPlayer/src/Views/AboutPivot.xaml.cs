@@ -1,0 +1,13 @@
+/*
+ * Code-behind for the page bound to AboutViewModel.
+ */
+namespace PodcastPlayer.Views
+{
+    public partial class AboutPivot : BasePhoneApplicationPage
+    {
+        public AboutPivot()
+        {
+            InitializeComponent();
+        }
+    }
+}
