@@ -39,17 +39,17 @@ namespace PodcastPlayer.ViewModels
                 new UVCButtonType
                 {
                     DisplayValue = PodcastPlayer.Localization.Localization.TXT_UVC_MODE_HYBRID,
-                    Value = UVCMode.HYBRID
+                    Value = UVCMode.Default
                 },
                 new UVCButtonType
                 {
                     DisplayValue = PodcastPlayer.Localization.Localization.TXT_UVC_MODE_CHANGE,
-                    Value = UVCMode.CHANGE
+                    Value = UVCMode.SkipNextTrack
                 },
                 new UVCButtonType
                 {
                     DisplayValue = PodcastPlayer.Localization.Localization.TXT_UVC_MODE_SKIP,
-                    Value = UVCMode.SKIP
+                    Value = UVCMode.Forward30
                 }
             };
         }

@@ -13,7 +13,6 @@ using PodcastPlayer.Common.IsolatedStorage;
 using System.Reactive;
 using PodcastPlayer.Common.OPML;
 using PodcastPlayer.Common.RssReader;
-using System.Windows.Controls;
 using System.Threading;
 using Microsoft.Phone.Tasks;
 
@@ -282,7 +281,7 @@ namespace PodcastPlayer.Common.Client
                         observer.OnError,
                         observer.OnCompleted);
 
-                return null;
+                return Disposable.Empty;
             });
         }
     }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Windows;
-using PodcastPlayer.Common.Feed;
 using PodcastPlayer.Common.Audio;
 using System.Windows.Resources;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PodcastPlayer.Common.RssParsers;
 
 namespace PodcastPlayer.Common.RssReader
 {

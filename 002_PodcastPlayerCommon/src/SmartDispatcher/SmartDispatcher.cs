@@ -1,0 +1,24 @@
+using System;
+using System.Windows;
+
+namespace PodcastPlayer.Common.SmartDispatcher
+{
+    /// <summary>
+    /// Runs an action on the UI thread: at once when already there, else queued on its dispatcher.
+    /// </summary>
+    public static class SmartDispatcher
+    {
+        public static void BeginInvoke(Action a)
+        {
+            var dispatcher = Deployment.Current.Dispatcher;
+            if (dispatcher.CheckAccess())
+            {
+                a();
+            }
+            else
+            {
+                dispatcher.BeginInvoke(a);
+            }
+        }
+    }
+}
