@@ -1,4 +1,3 @@
-using PodcastPlayer.Common.CollectionExtensions;
 using PodcastPlayer.DataAccess.Model;
 using System;
 using System.Collections.Generic;

@@ -98,7 +98,7 @@ namespace PodcastPlayerAudioPlaybackAgent
 
                                     // Set duration in the episode and audio tag
                                     int durationSecs = Convert.ToInt32(track.Duration.TotalSeconds);
-                                    SaveEpisodeDurationStateAndLastPlayed(audiotag.CurrentEpisode.EpisodeId, durationSecs, PodcastEpisode.PodcastEpisodePlayerState.Playing, DateTime.Now);
+                                    SaveEpisodeDurationStateAndLastPlayed(audiotag.CurrentEpisode.EpisodeId, durationSecs, PodcastEpisode.PodcastEpisodePlayerState.UNFINISHED, DateTime.Now);
                                     SaveAudioTagCurrentDuration(audiotag, durationSecs);
 
                                     player.Play();
@@ -385,7 +385,7 @@ namespace PodcastPlayerAudioPlaybackAgent
                 {
                     dataContext.Refresh(System.Data.Linq.RefreshMode.OverwriteCurrentValues, episode);
                     episode.PlayerPositionSeconds = 0;
-                    episode.PlayerState = PodcastEpisode.PodcastEpisodePlayerState.Finished;
+                    episode.PlayerState = PodcastEpisode.PodcastEpisodePlayerState.FINISHED;
                     dataContext.SubmitChanges();
                 }
             }

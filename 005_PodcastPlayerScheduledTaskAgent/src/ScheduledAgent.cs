@@ -3,7 +3,6 @@ using System.Diagnostics;
 using Microsoft.Phone.Scheduler;
 using System.Windows;
 using Telerik.Windows.Controls;
-using System.Windows.Controls;
 using PodcastPlayer.DataAccess;
 using PodcastPlayer.DataAccess.Model;
 using Microsoft.Phone.Shell;

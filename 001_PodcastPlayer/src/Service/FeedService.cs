@@ -21,7 +21,6 @@ using PodcastPlayer.Common.IsolatedStorage;
 using PodcastPlayer.Common.RssReader;
 using PodcastPlayer.DataAccess;
 using PodcastPlayer.DataAccess.Model;
-using PodcastPlayer.Common.AsyncHelper;
 
 namespace PodcastPlayer.Service
 {

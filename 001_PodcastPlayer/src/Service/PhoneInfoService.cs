@@ -8,7 +8,6 @@ using System;
 using System.IO.IsolatedStorage;
 using System.Resources;
 using System.Windows;
-using System.Windows.Media.Animation;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Marketplace;

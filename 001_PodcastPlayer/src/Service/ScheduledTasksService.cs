@@ -12,8 +12,6 @@ using System.Linq;
 using System.IO.IsolatedStorage;
 using System.Resources;
 using System.Windows;
-using System.Windows.Browser;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.BackgroundTransfer;
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Scheduler;

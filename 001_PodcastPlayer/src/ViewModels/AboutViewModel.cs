@@ -7,7 +7,6 @@
 using System;
 using System.Windows;
 using PodcastPlayer.Localization;
-using System.Windows.Controls;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using PodcastPlayer.Service;

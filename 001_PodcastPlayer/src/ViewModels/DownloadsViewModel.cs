@@ -8,13 +8,10 @@
  * either setter runs.
  */
 using System;
-using System.Windows.Controls;
 using PodcastPlayer.Service;
 using GalaSoft.MvvmLight.Messaging;
-using Coding4Fun.Phone.Controls;
 using PodcastPlayer.Localization;
 using System.Collections.ObjectModel;
-using PodcastPlayer.Common.Imaging;
 using Microsoft.Xna.Framework.Media;
 using System.Windows;
 using PodcastPlayer.Messages;
@@ -28,7 +25,6 @@ using System.Linq;
 using PodcastPlayer.Common.SmartDispatcher;
 using Telerik.Windows.Controls;
 using System.Reactive;
-using PodcastPlayer.Common.Util;
 
 namespace PodcastPlayer.ViewModels
 {

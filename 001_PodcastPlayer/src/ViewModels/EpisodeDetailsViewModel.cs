@@ -197,8 +197,8 @@ namespace PodcastPlayer.ViewModels
             {
                 // Only audio and video episodes can be Downloadable. Any other content type
                 // returns false here and from Downloaded.
-                if (Episode.EpisodeContentType == PodcastEpisode.EpisodeType.Audio
-                    || Episode.EpisodeContentType == PodcastEpisode.EpisodeType.Video)
+                if (Episode.EpisodeContentType == PodcastEpisode.EpisodeType.AUDIO
+                    || Episode.EpisodeContentType == PodcastEpisode.EpisodeType.VIDEO)
                 {
                     // Example: an audio episode that is not downloading and has a null path is
                     // Downloadable and not Downloaded. Once Downloading becomes true, both
@@ -220,8 +220,8 @@ namespace PodcastPlayer.ViewModels
         {
             get
             {
-                if (Episode.EpisodeContentType == PodcastEpisode.EpisodeType.Audio
-                    || Episode.EpisodeContentType == PodcastEpisode.EpisodeType.Video)
+                if (Episode.EpisodeContentType == PodcastEpisode.EpisodeType.AUDIO
+                    || Episode.EpisodeContentType == PodcastEpisode.EpisodeType.VIDEO)
                 {
                     // Mirrors Downloadable except for the path test, so for audio or video outside
                     // a download exactly one of the two is true.

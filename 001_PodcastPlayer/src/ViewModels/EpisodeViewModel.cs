@@ -821,11 +821,11 @@ namespace PodcastPlayer.ViewModels
             // other content type only shows an error.
             switch (this.EpisodeDetailsViewModel.EpisodeContentType)
             {
-                case PodcastEpisode.EpisodeType.Audio:
+                case PodcastEpisode.EpisodeType.AUDIO:
                     PlayAudioEpisode();
                     break;
 
-                case PodcastEpisode.EpisodeType.Video:
+                case PodcastEpisode.EpisodeType.VIDEO:
                     PlayVideoEpisode();
                     break;
 
@@ -966,7 +966,7 @@ namespace PodcastPlayer.ViewModels
         /// </summary>
         private bool CanPlayOnlyAudioEpisode()
         {
-            if (this.EpisodeDetailsViewModel == null || this.EpisodeDetailsViewModel.Playing == true || this.EpisodeDetailsViewModel.InPlaylist == true || this.EpisodeDetailsViewModel.EpisodeContentType == PodcastEpisode.EpisodeType.Audio)
+            if (this.EpisodeDetailsViewModel == null || this.EpisodeDetailsViewModel.Playing == true || this.EpisodeDetailsViewModel.InPlaylist == true || this.EpisodeDetailsViewModel.EpisodeContentType == PodcastEpisode.EpisodeType.AUDIO)
             {
                 return false;
             }

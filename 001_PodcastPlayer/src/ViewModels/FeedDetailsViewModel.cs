@@ -2,8 +2,8 @@
  * Wraps one PodcastFeed so a screen can bind to it and edit it. Most properties pass straight
  * through to the wrapped feed and raise a change notification after each write, so the feed object
  * holds the real state. Refreshing, Deleting and NewEpisodeCount are kept only in this view model.
- * FeedType refuses the All value. The two refresh-failure properties are read-only views of the
- * feed.
+ * FeedType refuses a value that is not a PodcastFeedType member. The two refresh-failure
+ * properties are read-only views of the feed.
  */
 using System;
 using PodcastPlayer.DataAccess.Model;
@@ -150,9 +150,9 @@ namespace PodcastPlayer.ViewModels
             get { return Feed.FeedType; }
             set
             {
-                // When the value is All, the stored type stays as it was and no notification is
-                // raised, so nothing tells a bound view that its choice was dropped.
-                if (value != PodcastFeed.PodcastFeedType.All)
+                // When the value is not a member, the stored type stays as it was and no notification
+                // is raised, so nothing tells a bound view that its choice was dropped.
+                if (Enum.IsDefined(typeof(PodcastFeed.PodcastFeedType), value))
                 {
                     Feed.FeedType = value;
                     RaisePropertyChanged(() => FeedType);

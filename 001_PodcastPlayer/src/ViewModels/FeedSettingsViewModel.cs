@@ -50,10 +50,10 @@ namespace PodcastPlayer.ViewModels
             // the enum value stored on the feed.
             FeedTypeSelections = new List<FeedTypeItem>
                                      {
-                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_UNKNOWN, Value = PodcastFeed.PodcastFeedType.Unknown },
-                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_AUDIO , Value = PodcastFeed.PodcastFeedType.Audio },
-                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_VIDEO , Value = PodcastFeed.PodcastFeedType.Video },
-                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_OTHER , Value = PodcastFeed.PodcastFeedType.Other },
+                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_UNKNOWN, Value = PodcastFeed.PodcastFeedType.UNKNOWN },
+                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_AUDIO , Value = PodcastFeed.PodcastFeedType.AUDIO },
+                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_VIDEO , Value = PodcastFeed.PodcastFeedType.VIDEO },
+                                         new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_OTHER , Value = PodcastFeed.PodcastFeedType.OTHER },
                                      };
             SaveFeedSettingsCommand = new RelayCommand(SaveFeedSettings);
         }

@@ -26,7 +26,6 @@ using PodcastPlayer.Messages;
 using PodcastPlayer.Common;
 using PodcastPlayer.Localization;
 using PodcastPlayer.Helper;
-using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using PodcastPlayer.Common.SmartDispatcher;
 
@@ -705,13 +704,13 @@ namespace PodcastPlayer.ViewModels
 
             switch (vm.EpisodeContentType)
             {
-                case PodcastEpisode.EpisodeType.Audio:
+                case PodcastEpisode.EpisodeType.AUDIO:
                     this.PlayAudioEpisode(vm);
                     break;
-                case PodcastEpisode.EpisodeType.Video:
+                case PodcastEpisode.EpisodeType.VIDEO:
                     this.PlayVideoEpisode(vm);
                     break;
-                case PodcastEpisode.EpisodeType.Unknown:
+                case PodcastEpisode.EpisodeType.OTHER:
                     // Content types other than audio and video are reported as not playable.
                     _messageService.ShowErrorMessage(
                         Localization.Localization.ERROR_UNEXPECTED,
@@ -730,8 +729,8 @@ namespace PodcastPlayer.ViewModels
             // False for null, for types other than audio and video, and for episodes already
             // playing or queued, so the play button is disabled for these.
             if (vm == null ||
-                (vm.EpisodeContentType != PodcastEpisode.EpisodeType.Audio 
-                 && vm.EpisodeContentType != PodcastEpisode.EpisodeType.Video) 
+                (vm.EpisodeContentType != PodcastEpisode.EpisodeType.AUDIO 
+                 && vm.EpisodeContentType != PodcastEpisode.EpisodeType.VIDEO) 
                  || vm.Playing 
                  || vm.InPlaylist)
             {

@@ -128,19 +128,19 @@ namespace PodcastPlayer.ViewModels
 						// Each group is sorted by stored favourite position, with title breaking
 						// ties, so the lists open in the last saved order.
 						AudioFeeds = (from feed in feedList
-						              where feed.FeedType == PodcastFeed.PodcastFeedType.Audio
+						              where feed.FeedType == PodcastFeed.PodcastFeedType.AUDIO
 						              orderby feed.FavouriteIndex, feed.Title
 						              select new FeedDetailsViewModel(feed)).ToList();
 
 						VideoFeeds = (from feed in feedList
-						              where feed.FeedType == PodcastFeed.PodcastFeedType.Video
+						              where feed.FeedType == PodcastFeed.PodcastFeedType.VIDEO
 						              orderby feed.FavouriteIndex, feed.Title
 						              select new FeedDetailsViewModel(feed)).ToList();
 
 						// Article and undefined feed types share the third group.
 						OtherFeeds = (from feed in feedList
-						              where feed.FeedType == PodcastFeed.PodcastFeedType.Article ||
-						                    feed.FeedType == PodcastFeed.PodcastFeedType.NotDefined
+						              where feed.FeedType == PodcastFeed.PodcastFeedType.OTHER ||
+						                    feed.FeedType == PodcastFeed.PodcastFeedType.UNKNOWN
 						              orderby feed.FavouriteIndex, feed.Title
 						              select new FeedDetailsViewModel(feed)).ToList();
 					},

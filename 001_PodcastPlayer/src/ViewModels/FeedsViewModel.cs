@@ -14,7 +14,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Data;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
@@ -118,13 +117,13 @@ namespace PodcastPlayer.ViewModels
             AudioFeedsView.Source = Feeds;
             AudioFeedsView.View.SortDescriptions.Add(sdf);
             AudioFeedsView.View.SortDescriptions.Add(sds);
-            // Only feeds whose FeedType is AudioFeed pass the filter; items that aren't
+            // Only feeds whose FeedType is AUDIO pass the filter; items that aren't
             // FeedDetailsViewModel are dropped.
             AudioFeedsView.View.Filter = delegate(object item)
             {
                 if (item == null || !(item is FeedDetailsViewModel)) { return false; }
                 FeedDetailsViewModel feedItem = (FeedDetailsViewModel)item;
-                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.AudioFeed)
+                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.AUDIO)
                 {
                     return true;
                 }
@@ -138,12 +137,12 @@ namespace PodcastPlayer.ViewModels
             VideoFeedsView.Source = Feeds;
             VideoFeedsView.View.SortDescriptions.Add(sdf);
             VideoFeedsView.View.SortDescriptions.Add(sds);
-            // Same filter shape as the audio view, but only VideoFeed passes.
+            // Same filter shape as the audio view, but only VIDEO passes.
             VideoFeedsView.View.Filter = delegate(object item)
             {
                 if (item == null || !(item is FeedDetailsViewModel)) { return false; }
                 FeedDetailsViewModel feedItem = (FeedDetailsViewModel)item;
-                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.VideoFeed)
+                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.VIDEO)
                 {
                     return true;
                 }
@@ -157,13 +156,13 @@ namespace PodcastPlayer.ViewModels
             OtherFeedsView.Source = Feeds;
             OtherFeedsView.View.SortDescriptions.Add(sdf);
             OtherFeedsView.View.SortDescriptions.Add(sds);
-            // UnknownFeed and DetectingFeedType pass, so a newly added feed whose type is still
+            // OTHER and UNKNOWN pass, so a newly added feed whose type is still
             // being detected appears in this tab.
             OtherFeedsView.View.Filter = delegate(object item)
             {
                 if (item == null || !(item is FeedDetailsViewModel)) { return true; }
                 FeedDetailsViewModel feedItem = (FeedDetailsViewModel)item;
-                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.UnknownFeed || feedItem.FeedType == PodcastFeed.PodcastFeedType.DetectingFeedType)
+                if (feedItem.FeedType == PodcastFeed.PodcastFeedType.OTHER || feedItem.FeedType == PodcastFeed.PodcastFeedType.UNKNOWN)
                 {
                     return true;
                 }

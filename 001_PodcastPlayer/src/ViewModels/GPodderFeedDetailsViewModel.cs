@@ -10,12 +10,10 @@ using System.Reactive.Subjects;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using PodcastPlayer.Common.Enums;
 using PodcastPlayer.DataAccess;
 using PodcastPlayer.DataAccess.Model;
 using PodcastPlayer.Service;
 using PodcastPlayer.Messages;
-using PodcastPlayer.Common.Utilities;
 
 namespace PodcastPlayer.ViewModels
 {

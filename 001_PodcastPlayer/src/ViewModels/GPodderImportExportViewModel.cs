@@ -1,14 +1,15 @@
 /*
  * Fetches the device list for a sync account from the entered username and password, then fetches
- * the selected device's feed outlines and adds each one through the feed service. Service calls
- * are subscribed on the default scheduler and observed on the dispatcher, so bound properties
- * change on the UI thread. Two busy flags track the requests and are cleared on error or
- * completion. ImportingGPodder and SelectedGPodderDevice together gate the import command, whose
- * availability is refreshed whenever either changes, so a device must be listed and chosen before
- * import can run.
+ * the selected device's feed outlines and adds each one through the feed service, or uploads the
+ * stored feeds to that device as OPML. Service calls are subscribed on the default scheduler and
+ * observed on the dispatcher, so bound properties change on the UI thread. Two busy flags track
+ * the requests and are cleared on error or completion. ImportingGPodder and SelectedGPodderDevice
+ * together gate the import command, whose availability is refreshed whenever either changes, so a
+ * device must be listed and chosen before import can run; export needs a chosen device.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using GalaSoft.MvvmLight;
@@ -50,7 +51,7 @@ namespace PodcastPlayer.ViewModels
             // at the end of the class.
             GetGPodderDevicesCommand = new RelayCommand(GetGPodderDevices);
             ImportGPodderCommand = new RelayCommand(ImportGPodder, CanImportGPodder);
-            ExportGPodderCommand = new RelayCommand(ExportGPodder);
+            ExportGPodderCommand = new RelayCommand(ExportGPodder, () => SelectedGPodderDevice != null);
         }
 
         public string GPodderUsername
@@ -119,6 +120,7 @@ namespace PodcastPlayer.ViewModels
                     // Without this the bound import button would keep the state it had before a
                     // device was chosen.
                     ImportGPodderCommand.RaiseCanExecuteChanged();
+                    ExportGPodderCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -198,8 +200,32 @@ namespace PodcastPlayer.ViewModels
                 });
         }
 
+        /// <summary>
+        /// Uploads all stored feeds as OPML to the chosen device, replacing its subscriptions, one
+        /// outline per feed as the cloud export writes them.
+        /// </summary>
         private void ExportGPodder()
         {
+            GPodderDevice device = SelectedGPodderDevice;
+            _feedService.GetFeeds()
+                .Select(feeds => new OpmlFeed
+                {
+                    Title = "Podcast Player export",
+                    DateCreated = DateTime.Now,
+                    Outlines = feeds.Select(feed => new Outline { Title = feed.Title, Text = feed.Link, FeedUri = feed.Uri }).ToList()
+                })
+                .SelectMany(opmlFeed => _gpodderService.UploadDeviceFeeds(GPodderUsername, GPodderPassword, device.Id, opmlFeed))
+                .SubscribeOn(Scheduler.Default)
+                .ObserveOnDispatcher()
+                .Subscribe(
+                unit =>
+                {
+                    _messageService.ShowInfoMessage(Localization.Localization.MSG_UPLOAD_COMPLETED, String.Format(Localization.Localization.MSG_FEEDS_UPLOADED_TO_DEVICE, device.Caption));
+                },
+                ex =>
+                {
+                    _messageService.ShowErrorMessage(Localization.Localization.ERROR_UNEXPECTED, ex.Message);
+                });
         }
 
         private void ImportOpmlFeeds(OpmlFeed opmlFeed)

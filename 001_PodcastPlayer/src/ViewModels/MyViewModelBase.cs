@@ -3,7 +3,6 @@
  * can forward its navigation events and subclasses override only the ones they need.
  */
 using System;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using GalaSoft.MvvmLight;
 using PodcastPlayer.Localization;

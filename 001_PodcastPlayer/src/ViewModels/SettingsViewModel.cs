@@ -2,14 +2,15 @@
  * Binds the settings page to ISettingsService. Each property reads and writes the service directly
  * and raises change notification, so the page always shows the service's current values. Setters
  * only assign values on the service; SaveSettingsCommand is the one path here that calls its
- * SaveSettings. Changing the UVC mode also notifies the audio player service. A fixed list pairs
- * each mode with a localized label for the picker.
+ * SaveSettings, and it announces the save with SettingsChangedMessage. Changing the UVC mode also
+ * notifies the audio player service. A fixed list pairs each mode with a localized label for the
+ * picker.
  */
 using System.Collections.Generic;
 using GalaSoft.MvvmLight.Command;
-using PodcastPlayer.Common.Enums;
 using PodcastPlayer.Service;
 using PodcastPlayer.Localization;
+using PodcastPlayer.Messages;
 using GalaSoft.MvvmLight;
 using PodcastPlayer.Common.Audio;
 
@@ -133,11 +134,12 @@ namespace PodcastPlayer.ViewModels
 
         /// <summary>
         /// Target of SaveSettingsCommand. It hands the current values to the settings service for
-        /// saving.
+        /// saving, then tells listeners with SettingsChangedMessage.
         /// </summary>
         private void SaveSettings()
         {
             _settingsService.SaveSettings();
+            MessengerInstance.Send(new SettingsChangedMessage());
         }
 
         public RelayCommand SaveSettingsCommand { get; set; }

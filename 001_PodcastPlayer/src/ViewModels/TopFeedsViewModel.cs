@@ -16,13 +16,11 @@ using System.Collections.ObjectModel;
 using System.Reactive.Concurrency;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using PodcastPlayer.Common.Enums;
 using PodcastPlayer.DataAccess;
 using PodcastPlayer.DataAccess.Model;
 using PodcastPlayer.Service;
 using PodcastPlayer.Messages;
 using System.Linq;
-using PodcastPlayer.Common.Utilities;
 using System.Linq.Expressions;
 
 namespace PodcastPlayer.ViewModels

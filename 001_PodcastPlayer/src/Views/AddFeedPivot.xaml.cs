@@ -26,7 +26,7 @@ namespace PodcastPlayer.Views
         }
 
         /// <summary>
-        /// Pushes the text to SearchWhat on every key, so Enter searches the current text. Focusing
+        /// Pushes the text to SearchText on every key, so Enter searches the current text. Focusing
         /// the button first moves focus out of the box.
         /// </summary>
         private void SearchText_KeyUp(object sender, KeyEventArgs e)

@@ -186,6 +186,37 @@ namespace PodcastPlayer.Common.Client
                 });   
         }
 
+        public static IObservable<Unit> PutOpml(Uri uri, OpmlFeed feed, string userName = null, string password = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Method = "PUT";
+            request.ContentType = "text/x-opml";
+
+            if (!string.IsNullOrEmpty(userName))
+              request.Credentials = new NetworkCredential(userName, password);
+
+            return
+                Observable.FromAsyncPattern<Stream>(
+                    request.BeginGetRequestStream,
+                    request.EndGetRequestStream)()
+                .SelectMany(requestStream =>
+                {
+                    using (requestStream)
+                    {
+                        OpmlFeed.ToXmlStream(feed).CopyTo(requestStream);
+                    }
+
+                    return Observable.FromAsyncPattern<WebResponse>(
+                        request.BeginGetResponse,
+                        request.EndGetResponse)();
+                })
+                .Select(response =>
+                {
+                    response.Close();
+                    return Unit.Default;
+                });
+        }
+
         public static IObservable<Unit> DownloadImage(Uri downloadUri, String saveToPath, int minWidthHeight, string userName = null, string password = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(downloadUri);
