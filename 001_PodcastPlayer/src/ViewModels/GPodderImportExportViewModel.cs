@@ -5,7 +5,7 @@
  * observed on the dispatcher, so bound properties change on the UI thread. Two busy flags track
  * the requests and are cleared on error or completion. ImportingGPodder and SelectedGPodderDevice
  * together gate the import command, whose availability is refreshed whenever either changes, so a
- * device must be listed and chosen before import can run; export needs a chosen device.
+ * device must be listed and chosen before import can run.
  */
 using System;
 using System.Collections.Generic;
@@ -51,7 +51,7 @@ namespace PodcastPlayer.ViewModels
             // at the end of the class.
             GetGPodderDevicesCommand = new RelayCommand(GetGPodderDevices);
             ImportGPodderCommand = new RelayCommand(ImportGPodder, CanImportGPodder);
-            ExportGPodderCommand = new RelayCommand(ExportGPodder, () => SelectedGPodderDevice != null);
+            ExportGPodderCommand = new RelayCommand(ExportGPodder);
         }
 
         public string GPodderUsername
@@ -120,7 +120,6 @@ namespace PodcastPlayer.ViewModels
                     // Without this the bound import button would keep the state it had before a
                     // device was chosen.
                     ImportGPodderCommand.RaiseCanExecuteChanged();
-                    ExportGPodderCommand.RaiseCanExecuteChanged();
                 }
             }
         }
