@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 port=${1:-5080}
-dotnet build PodcastPlayer.sln -nologo -v q -clp:ErrorsOnly >&2
+dotnet build PodcastPlayer.sln -nologo -v q -clp:NoSummary >&2
 dotnet stubs/GPodderServer/bin/Debug/net10.0/GPodderServer.dll "$port" >/dev/null &
 server=$!
 trap 'kill $server' EXIT

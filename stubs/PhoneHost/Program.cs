@@ -18,6 +18,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using GalaSoft.MvvmLight.Messaging;
+using Microsoft.Devices;
 using Microsoft.Live;
 using Microsoft.Live.Controls;
 using Microsoft.Phone.Controls;
@@ -106,14 +107,16 @@ namespace PhoneHost
                     PrintTiles();
                     return;
                 case "launch":
-                    var tiles = ShellTile.ActiveTiles.ToList();
+                    var tiles = ShellTile.ActiveTiles.Select(t => t.NavigationUri.OriginalString).ToList();
+                    if (NowPlayingAddress() != null)
+                        tiles.Add(NowPlayingAddress());
                     if (!int.TryParse(rest, out int n) || n < 0 || n >= tiles.Count)
                     {
                         Console.WriteLine("no tile " + rest + " (" + tiles.Count + " pinned)");
                         return;
                     }
                     Close();
-                    string address = tiles[n].NavigationUri.OriginalString;
+                    string address = tiles[n];
                     Start(address == "/" ? AppManifests.StartPage() : address);
                     break;
                 case "agent":
@@ -243,6 +246,9 @@ namespace PhoneHost
         private static void Set(string name, string member, string value)
         {
             object vm = Target(name);
+            // "A.B" sets B of the object in A, as a page binds FeedDetailsViewModel.Username.
+            for (int dot; (dot = member.IndexOf('.')) > 0; member = member.Substring(dot + 1))
+                vm = Member(vm, member.Substring(0, dot)).GetValue(vm);
             var property = Member(vm, member);
             property.SetValue(vm, Argument(vm, value, property.PropertyType));
         }
@@ -469,6 +475,17 @@ namespace PhoneHost
                 Console.WriteLine("[" + index++ + "] " + tile.NavigationUri + "  " + TileText(tile));
             if (index == 0)
                 Console.WriteLine("no tiles pinned");
+            if (NowPlayingAddress() != null)
+                Console.WriteLine("[" + index + "] " + NowPlayingAddress() + "  now playing " + Short(MediaHistory.Instance.NowPlaying.Title));
+        }
+
+        // The music hub's now-playing item starts the app at its start page with the item's PlayerContext as the query.
+        private static string NowPlayingAddress()
+        {
+            var item = MediaHistory.Instance.NowPlaying;
+            if (item == null)
+                return null;
+            return AppManifests.StartPage() + (item.PlayerContext.Count == 0 ? "" : "?" + string.Join("&", item.PlayerContext.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))));
         }
 
         private static string TileText(ShellTile tile)

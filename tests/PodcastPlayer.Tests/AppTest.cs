@@ -63,7 +63,14 @@ namespace PodcastPlayer.Tests
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 foreach (var dir in store.GetDirectoryNames())
-                    Directory.Delete(Path.Combine(StoreRoot(store), dir), true);
+                {
+                    // Work of the last test's agents may still be writing; it ends within moments.
+                    for (int attempt = 0; ; attempt++)
+                    {
+                        try { Directory.Delete(Path.Combine(StoreRoot(store), dir), true); break; }
+                        catch (IOException) when (attempt < 20) { Thread.Sleep(100); }
+                    }
+                }
                 foreach (var file in store.GetFileNames())
                     store.DeleteFile(file);
             }
@@ -128,6 +135,7 @@ namespace PodcastPlayer.Tests
         protected FeedDetailsViewModel Subscribe(string slug)
         {
             var feeds = Locator.FeedsViewModel;
+            Eventually(() => feeds.AddFeedCommand.CanExecute(null));
             UI(() => feeds.AddFeedCommand.Execute(null));
             Flush();
             var search = Locator.SearchFeedsViewModel;
