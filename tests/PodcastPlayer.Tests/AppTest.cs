@@ -52,7 +52,8 @@ namespace PodcastPlayer.Tests
 
         private static void ResetPhone()
         {
-            BackgroundAudioPlayer.Instance.Close();
+            if (Application.Current != null)
+                BackgroundAudioPlayer.Instance.Close();
             foreach (var request in BackgroundTransferService.Requests.ToList())
                 BackgroundTransferService.Remove(request);
             foreach (var action in ScheduledActionService.GetActions<ScheduledAction>().ToList())
