@@ -141,6 +141,9 @@ namespace PodcastPlayer.Service
                                     ObserveOnDispatcher().
                                     Subscribe(feed =>
                                                   {
+                                                      // The feed is no longer updating when its listeners re-read it
+                                                      _updating.Remove(nextUpdate);
+
                                                       // Send a message that this feed was updated
                                                       Messenger.Default.Send<FeedChangedMessage>(new FeedChangedMessage(feed.Id));
                                                   },
