@@ -36,13 +36,47 @@ namespace PodcastPlayer.Tests
             settings["GPodderBaseUrl"] = Server.BaseAddress;
             settings.Save();
             Answer("");
+            Start(ViewUris.FEEDS_PAGE);
+        }
+
+        /// <summary>The phone starts the app at the address, as from the start screen or a tile.</summary>
+        private void Start(string address)
+        {
             UI(() =>
             {
                 App = new App();
                 PhoneApplicationService.Current.RaiseLaunching();
-                App.RootFrame.Navigate(new Uri(ViewUris.FEEDS_PAGE, UriKind.Relative));
+                App.RootFrame.Navigate(new Uri(address, UriKind.Relative));
             });
-            Flush();
+            // The feeds page has loaded: its commands are enabled, as for the user
+            Eventually(() => !Locator.FeedsViewModel.LoadingFeeds);
+        }
+
+        /// <summary>
+        /// Closes the app as the phone does and starts it afresh at the address on the same store;
+        /// the answers go to the message boxes of the start.
+        /// </summary>
+        protected ViewModelLocator Relaunch(string address, params string[] answers)
+        {
+            UI(() =>
+            {
+                PhoneApplicationService.Current.RaiseClosing();
+                Locator.Dispose();
+            });
+            Messenger.Reset();
+            Answer(answers);
+            Start(address);
+            return Locator;
+        }
+
+        /// <summary>The publisher releases a new episode; answers its number.</summary>
+        protected static int Publish(string slug)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var answer = http.PostAsync(Server.BaseAddress + "/feeds/" + slug + "/episodes", null).Result.EnsureSuccessStatusCode();
+                return System.Text.Json.JsonDocument.Parse(answer.Content.ReadAsStringAsync().Result).RootElement.GetProperty("episode").GetInt32();
+            }
         }
 
         public virtual void Dispose()
@@ -136,7 +170,6 @@ namespace PodcastPlayer.Tests
         protected FeedDetailsViewModel Subscribe(string slug)
         {
             var feeds = Locator.FeedsViewModel;
-            Eventually(() => feeds.AddFeedCommand.CanExecute(null));
             UI(() => feeds.AddFeedCommand.Execute(null));
             Flush();
             var search = Locator.SearchFeedsViewModel;

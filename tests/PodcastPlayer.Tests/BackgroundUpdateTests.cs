@@ -15,7 +15,6 @@ namespace PodcastPlayer.Tests
         {
             Assert.IsType<PeriodicTask>(ScheduledActionService.Find("wpodderperiodic"));
             Assert.IsType<ResourceIntensiveTask>(ScheduledActionService.Find("wpodderupdate"));
-            Eventually(() => Locator.FeedsViewModel.AddFeedCommand.CanExecute(null));
             var first = Subscribe("trail-runner-radio");
             UI(() => Locator.FeedsViewModel.PinToStartCommand.Execute(null));
             UI(() => Locator.FeedsViewModel.ItemTapCommand.Execute(new ListBoxItemTapEventArgs(new RadDataBoundListBoxItem(first))));
@@ -50,12 +49,6 @@ namespace PodcastPlayer.Tests
         {
             ScheduledActionService.LaunchForTest("wpodderperiodic", TimeSpan.Zero);
             Assert.True(ScheduledActionService.WaitForAgent(TimeSpan.FromSeconds(30)));
-        }
-
-        private static void Publish(string slug)
-        {
-            using (var client = new System.Net.Http.HttpClient())
-                client.PostAsync(Server.BaseAddress + "/feeds/" + slug + "/episodes", null).Result.EnsureSuccessStatusCode();
         }
     }
 }

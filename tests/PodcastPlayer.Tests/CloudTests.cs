@@ -12,7 +12,6 @@ namespace PodcastPlayer.Tests
         [Fact]
         public void CloudBackup_CreatesTheFolderOnOkExportsTodaysOpmlAndImportsItsFeeds()
         {
-            Eventually(() => Locator.FeedsViewModel.AddFeedCommand.CanExecute(null));
             var feed = Subscribe("river-town-stories");
             UI(() => Locator.FeedsViewModel.ImportExportCommand.Execute(null));
             Flush();

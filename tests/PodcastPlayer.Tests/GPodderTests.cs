@@ -29,7 +29,6 @@ namespace PodcastPlayer.Tests
         public void Export_UploadsTheSubscriptionsToTheDeviceAndTheyImportIntoAFreshStore()
         {
             var slugs = new[] { "tide-tables", "slow-language-lab" };
-            Eventually(() => Locator.FeedsViewModel.AddFeedCommand.CanExecute(null));
             foreach (var slug in slugs)
                 Subscribe(slug);
             var gpodder = OpenGPodder("bob", "bob-pass");

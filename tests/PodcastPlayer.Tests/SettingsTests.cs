@@ -15,7 +15,6 @@ namespace PodcastPlayer.Tests
         [Fact]
         public void SaveSettings_StoresThemWritesTheUvcModeIntoTheAudioTagAndTellsTheNewEpisodesList()
         {
-            Eventually(() => Locator.FeedsViewModel.AddFeedCommand.CanExecute(null));
             var feed = Subscribe("garden-hour");
             var feedVm = Locator.FeedViewModel;
             UI(() => Locator.FeedsViewModel.ItemTapCommand.Execute(new ListBoxItemTapEventArgs(new RadDataBoundListBoxItem(feed))));

@@ -16,7 +16,6 @@ namespace PodcastPlayer.Tests
         [Fact]
         public void Tiles_PinnedCountsFollowRefreshAndMarksAndStartsOpenTheFeedAndThePlayer()
         {
-            Eventually(() => Locator.FeedsViewModel.AddFeedCommand.CanExecute(null));
             var feed = Subscribe("quiet-machines");
             string feedTileUri = ViewUris.FEEDS_PAGE + "?" + ViewUris.FEED_PARAM + "=" + feed.Id;
             UI(() => Locator.FeedsViewModel.PinToStartCommand.Execute(null));
@@ -36,7 +35,7 @@ namespace PodcastPlayer.Tests
             Eventually(() => Tile(ViewUris.FEEDS_PAGE).Data.Count == 0 && Tile(feedTileUri).Data.Count == 0);
 
             var locator = Relaunch(feedTileUri);
-            Assert.Equal(ViewUris.FEED_PAGE, Current.RootFrame.CurrentSource.OriginalString.Split('?')[0]);
+            Eventually(() => CurrentPageUri == ViewUris.FEED_PAGE);
             var feedVm = locator.FeedViewModel;
             Eventually(() => feedVm.FeedDetailsViewModel != null && feedVm.FeedDetailsViewModel.Id == feed.Id && feedVm.Episodes.Count > 0);
             var episodeId = feedVm.Episodes[0].Id.ToString();
@@ -45,42 +44,12 @@ namespace PodcastPlayer.Tests
 
             var nowPlaying = MediaHistory.Instance.NowPlaying.PlayerContext.Single();
             Relaunch(ViewUris.FEEDS_PAGE + "?" + nowPlaying.Key + "=" + nowPlaying.Value);
-            Assert.Equal(ViewUris.PLAYER_PAGE, Current.RootFrame.CurrentSource.OriginalString.Split('?')[0]);
-        }
-
-        private static App Current
-        {
-            get { return (App)Application.Current; }
-        }
-
-        private static void Publish(string slug)
-        {
-            using (var client = new System.Net.Http.HttpClient())
-                client.PostAsync(Server.BaseAddress + "/feeds/" + slug + "/episodes", null).Result.EnsureSuccessStatusCode();
+            Eventually(() => CurrentPageUri == ViewUris.PLAYER_PAGE);
         }
 
         private static ShellTile Tile(string uri)
         {
             return ShellTile.ActiveTiles.FirstOrDefault(t => t.NavigationUri.OriginalString == uri);
-        }
-
-        /// <summary>Closes the app as the phone does and starts it afresh at the address, on the same store.</summary>
-        private static ViewModelLocator Relaunch(string address)
-        {
-            UI(() =>
-            {
-                PhoneApplicationService.Current.RaiseClosing();
-                ((IDisposable)Current.Resources["Locator"]).Dispose();
-            });
-            Messenger.Reset();
-            UI(() =>
-            {
-                new App();
-                PhoneApplicationService.Current.RaiseLaunching();
-                Current.RootFrame.Navigate(new Uri(address, UriKind.Relative));
-            });
-            Flush();
-            return (ViewModelLocator)Current.Resources["Locator"];
         }
     }
 }
