@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 
 namespace Microsoft.Phone.BackgroundTransfer
 {
@@ -18,13 +19,16 @@ namespace Microsoft.Phone.BackgroundTransfer
             get { lock (requests) return requests.ToList(); }
         }
 
-        /// <summary>Queues the request; it waits for a free slot and then downloads.</summary>
+        /// <summary>
+        /// Queues the request; as the phone's transfer service picks it up only after the caller's work on the UI
+        /// thread is done, it then waits for a free slot and downloads.
+        /// </summary>
         public static void Add(BackgroundTransferRequest request)
         {
             lock (requests)
                 requests.Add(request);
             request.TransferStatus = TransferStatus.Waiting;
-            Task.Run(async () =>
+            Deployment.Current.Dispatcher.BeginInvoke(() => Task.Run(async () =>
             {
                 await slots.WaitAsync();
                 try
@@ -35,7 +39,7 @@ namespace Microsoft.Phone.BackgroundTransfer
                 {
                     slots.Release();
                 }
-            });
+            }));
         }
 
         public static BackgroundTransferRequest Find(string requestId)
