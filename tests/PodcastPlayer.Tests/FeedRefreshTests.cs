@@ -18,20 +18,20 @@ namespace PodcastPlayer.Tests
         [Fact]
         public void Refresh_AllFeedsOneListItemAndFromTheFeedPage()
         {
-            int garden = Subscribe("garden-hour").Id;
+            int history = Subscribe("byte-sized-history").Id;
             int night = Subscribe("night-sky-notes").Id;
             var feeds = Locator.FeedsViewModel;
 
-            Publish("garden-hour");
+            Publish("byte-sized-history");
             Publish("night-sky-notes");
             UI(() => feeds.RefreshFeedsCommand.Execute(null));
-            Eventually(() => Feed(garden).NewEpisodeCount == 1 && Feed(night).NewEpisodeCount == 1 && !feeds.RefreshRunning);
+            Eventually(() => Feed(history).NewEpisodeCount == 1 && Feed(night).NewEpisodeCount == 1 && !feeds.RefreshRunning);
             UI(() => Assert.DoesNotContain(feeds.Feeds, f => f.Refreshing));
 
-            Publish("garden-hour");
+            Publish("byte-sized-history");
             int latest = Publish("night-sky-notes");
-            UI(() => feeds.RefreshFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(Feed(garden))));
-            Eventually(() => Feed(garden).NewEpisodeCount == 2 && !feeds.RefreshRunning);
+            UI(() => feeds.RefreshFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(Feed(history))));
+            Eventually(() => Feed(history).NewEpisodeCount == 2 && !feeds.RefreshRunning);
             Assert.Equal(1, Feed(night).NewEpisodeCount);
 
             UI(() => feeds.ItemTapCommand.Execute(new ListBoxItemTapEventArgs(new RadDataBoundListBoxItem(Feed(night)))));

@@ -65,9 +65,9 @@ namespace PodcastPlayer.Tests
         [Fact]
         public void MarkAllOld_SetsTheCountToZeroAndTheTilesFollow()
         {
-            int id = Subscribe("garden-hour").Id;
-            Publish("garden-hour");
-            Publish("garden-hour");
+            int id = Subscribe("byte-sized-history").Id;
+            Publish("byte-sized-history");
+            Publish("byte-sized-history");
             var feeds = Locator.FeedsViewModel;
             UI(() => feeds.RefreshFeedsCommand.Execute(null));
             Eventually(() => Feed(id).NewEpisodeCount == 2);

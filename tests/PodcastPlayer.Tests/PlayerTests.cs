@@ -16,7 +16,7 @@ namespace PodcastPlayer.Tests
 {
     /// <summary>
     /// The steps the player's tests share: a feed's page, an episode's page, the player page, list taps.
-    /// Catalog lengths (garden-hour, newest first): [0] 12 s, [1] 28 s, [2] 17 s, [3] 6 s, [4] 22 s.
+    /// Catalog lengths (garden-hour, newest first; no test publishes to it): [0] 12 s, [1] 28 s, [2] 17 s, [3] 6 s, [4] 22 s.
     /// </summary>
     public abstract class PlayerTest : AppTest
     {
