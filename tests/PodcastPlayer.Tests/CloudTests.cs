@@ -33,7 +33,7 @@ namespace PodcastPlayer.Tests
 
             UI(() => App.RootFrame.GoBack());
             Answer("ok");
-            UI(() => Locator.FeedsViewModel.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(feed)));
+            UI(() => Locator.FeedsViewModel.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(Locator.FeedsViewModel.Feeds.Single())));
             Eventually(() => Locator.FeedsViewModel.Feeds.Count == 0);
             UI(() => Locator.FeedsViewModel.ImportExportCommand.Execute(null));
             Flush();

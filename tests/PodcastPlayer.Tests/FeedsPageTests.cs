@@ -50,15 +50,19 @@ namespace PodcastPlayer.Tests
             var feeds = Locator.FeedsViewModel;
 
             Answer("cancel", "ok");
-            UI(() => feeds.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(night)));
-            UI(() => feeds.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(garden)));
+            UI(() => feeds.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(feeds.Feeds.Single(f => f.Id == night.Id))));
+            UI(() =>
+            {
+                garden = feeds.Feeds.Single(f => f.Id == garden.Id);
+                feeds.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(garden));
+            });
             Eventually(() => !feeds.Feeds.Contains(garden) && !garden.Deleting);
 
             Assert.False(repository.FeedWithUriExists(FeedUrl("garden-hour")));
             Assert.Null(repository.GetEpisode(episodeId));
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 Assert.False(store.DirectoryExists(folder));
-            UI(() => Assert.Contains(night, feeds.Feeds));
+            UI(() => Assert.Contains(feeds.Feeds, f => f.Id == night.Id));
             Assert.True(repository.FeedWithUriExists(FeedUrl("night-sky-notes")));
         }
 
