@@ -246,9 +246,12 @@ namespace PhoneHost
         private static void Set(string name, string member, string value)
         {
             object vm = Target(name);
-            // "A.B" sets B of the object in A, as a page binds FeedDetailsViewModel.Username.
+            // "A.B" sets B of the object in A, as a page binds FeedDetailsViewModel.Username; "List[i].B" that of item i.
             for (int dot; (dot = member.IndexOf('.')) > 0; member = member.Substring(dot + 1))
-                vm = Member(vm, member.Substring(0, dot)).GetValue(vm);
+            {
+                string step = member.Substring(0, dot);
+                vm = ListItem.IsMatch(step) ? Argument(vm, step, typeof(object)) : Member(vm, step).GetValue(vm);
+            }
             var property = Member(vm, member);
             property.SetValue(vm, Argument(vm, value, property.PropertyType));
         }
