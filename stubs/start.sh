@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 port=${1:-5080}
-dotnet build PodcastPlayer.sln -nologo -v q -clp:NoSummary >&2
+build=$(dotnet build PodcastPlayer.sln -nologo -v q 2>&1) || { echo "$build" >&2; exit 1; }
 dotnet stubs/GPodderServer/bin/Debug/net10.0/GPodderServer.dll "$port" >/dev/null &
 server=$!
 trap 'kill $server' EXIT
