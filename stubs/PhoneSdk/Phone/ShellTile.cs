@@ -12,7 +12,10 @@ namespace Microsoft.Phone.Shell
 
         public int? Count { get; set; }
 
-        internal abstract ShellTileData Copy();
+        internal ShellTileData Copy()
+        {
+            return (ShellTileData)MemberwiseClone();
+        }
 
         /// <summary>An update changes only what it sets, as on the phone.</summary>
         internal virtual void MergeFrom(ShellTileData update)
@@ -25,11 +28,6 @@ namespace Microsoft.Phone.Shell
     public class StandardTileData : ShellTileData
     {
         public Uri BackgroundImage { get; set; }
-
-        internal override ShellTileData Copy()
-        {
-            return (ShellTileData)MemberwiseClone();
-        }
 
         internal override void MergeFrom(ShellTileData update)
         {
@@ -45,11 +43,6 @@ namespace Microsoft.Phone.Shell
         public Uri IconImage { get; set; }
 
         public Uri SmallIconImage { get; set; }
-
-        internal override ShellTileData Copy()
-        {
-            return (ShellTileData)MemberwiseClone();
-        }
 
         internal override void MergeFrom(ShellTileData update)
         {
