@@ -55,7 +55,7 @@ namespace PhoneHost
             Start(AppManifests.StartPage());
             PrintScreen();
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = MessageBox.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length > 0)
