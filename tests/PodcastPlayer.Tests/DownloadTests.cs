@@ -99,6 +99,29 @@ namespace PodcastPlayer.Tests
         }
 
         [Fact]
+        public void DownloadsPage_Opens_WhileAForegroundDownloadAwaitsItsHost()
+        {
+            var feed = OpenFeed("garden-hour");
+            using (var host = new SlowHost(300000, 200000, holdHeaders: true))
+            {
+                int id = feed.Episodes[0].Id;
+                PointAt(id, host.Url("episode.mp3"));
+                var page = OpenEpisode(feed, id);
+                Answer("ok");
+                UI(() => page.DownloadEpisodeForegroundCommand.Execute(null));
+                Eventually(() => host.Hits == 1);
+                UI(() => page.OpenDownloadsCommand.Execute(null));
+                var downloads = Locator.DownloadsViewModel;
+                Eventually(() => !downloads.Loading && !downloads.LoadingDownloaded && downloads.Downloaded != null);
+                Assert.Empty(downloads.ActiveDownloads);
+                host.Release();
+                Eventually(() => downloads.ActiveDownloads.Count == 1 && downloads.ActiveDownloads[0].DownloadBytesReceived > 100000);
+                host.Release();
+                Eventually(() => downloads.ActiveDownloads.Count == 0 && downloads.Downloaded.Any(d => d.EpisodeID == id));
+            }
+        }
+
+        [Fact]
         public void DownloadsPage_ShowsActiveAndDownloaded_CancelsAndTrashesSelected_RefusingPlaylistEpisodes()
         {
             var feed = OpenFeed("garden-hour");
@@ -274,8 +297,9 @@ namespace PodcastPlayer.Tests
         }
 
         /// <summary>
-        /// A media host on loopback whose answers send their headers and first bytes at once and the rest only
-        /// when released (or, failing, close there), so that a transfer can be watched in flight.
+        /// A media host on loopback whose answers send their headers and first bytes at once (or, holding its
+        /// headers, at the first release) and the rest only when released (or, failing, close there), so that a
+        /// transfer can be watched in flight.
         /// </summary>
         private sealed class SlowHost : IDisposable
         {
@@ -284,13 +308,15 @@ namespace PodcastPlayer.Tests
             private readonly long _length;
             private readonly int _first;
             private readonly bool _fail;
+            private readonly bool _holdHeaders;
             private int _hits;
 
-            public SlowHost(long length, int first, bool fail = false)
+            public SlowHost(long length, int first, bool fail = false, bool holdHeaders = false)
             {
                 _length = length;
                 _first = first;
                 _fail = fail;
+                _holdHeaders = holdHeaders;
                 if (fail)
                     _released.Set();
                 _listener.Start();
@@ -331,6 +357,11 @@ namespace PodcastPlayer.Tests
                         var reader = new StreamReader(stream, Encoding.ASCII);
                         while (!string.IsNullOrEmpty(reader.ReadLine()))
                         {
+                        }
+                        if (_holdHeaders)
+                        {
+                            _released.Wait();
+                            _released.Reset();
                         }
                         byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: audio/mpeg\r\nContent-Length: " + _length + "\r\nConnection: close\r\n\r\n");
                         stream.Write(head, 0, head.Length);

@@ -254,12 +254,12 @@ namespace PodcastPlayer.Service {
 
         /// <summary>
         /// Emits foreground states first, then one state per queued background request. A
-        /// foreground entry without progress yet produces a null item.
+        /// foreground entry without progress yet is left out until its progress arrives.
         /// </summary>
         public IObservable<EpisodeDownloadState> GetAllEpisodeDownloadStates() {
             return Observable.Create<EpisodeDownloadState>(observer => {
                 try {
-                    foreach (EpisodeForegroundTransfer eft in _foregroundTransfers) {
+                    foreach (EpisodeForegroundTransfer eft in _foregroundTransfers.Where(ft => ft.DownloadState != null)) {
                         observer.OnNext(StateFromDownloadState(eft.EpisodeId, eft.DownloadState));
                     }
                     foreach (BackgroundTransferRequest transfer in BackgroundTransferService.Requests) {
