@@ -116,14 +116,16 @@ namespace PodcastPlayer.Service {
                         // shared/transfers, the same name the background path uses.
                         string fileName = episode.Id + "_" + Path.GetFileName(episodeUri.LocalPath);
                         string downloadPath = "shared/transfers/" + fileName;
-                        IDisposable cancelDisposable =
+                        // The entry is listed before the download starts, so every progress report,
+                        // a cancel and the completion find it. Its cancel handle is the HTTP
+                        // subscription, which CancelEpisodeDownload disposes; the path is kept with it.
+                        SingleAssignmentDisposable cancelDisposable = new SingleAssignmentDisposable();
+                        _foregroundTransfers.Add(new EpisodeForegroundTransfer { EpisodeId = episodeId, CancelDisposable = cancelDisposable, DownloadToPath = downloadPath});
+                        cancelDisposable.Disposable =
                             HttpClient.DownloadFile(episodeUri,
                                 downloadPath, episode.PodcastFeed.Username, episode.PodcastFeed.Password)
                             .Subscribe(
                                 downloadState => {
-                                    // The list entry is added only after Subscribe returns. A
-                                    // progress report that arrives before that finds no entry, and
-                                    // only the message is sent for it.
                                     EpisodeForegroundTransfer aTransfer = _foregroundTransfers.Where(f => f.EpisodeId == episodeId).FirstOrDefault();
                                     if (aTransfer != null) {
                                         aTransfer.DownloadState = downloadState;
@@ -180,9 +182,6 @@ namespace PodcastPlayer.Service {
                                     observer.OnCompleted();
 
                                 });
-                        // The cancel handle is stored so CancelEpisodeDownload can dispose the
-                        // HTTP subscription. The path is kept with it.
-                        _foregroundTransfers.Add(new EpisodeForegroundTransfer { EpisodeId = episodeId, CancelDisposable = cancelDisposable, DownloadToPath = downloadPath});
                     }
                 }
                 return Disposable.Empty;
