@@ -54,6 +54,27 @@ namespace PodcastPlayer.Tests
             }
         }
 
+        [Fact]
+        public void Import_TakesEachFeedOnceFromCategoriesOfAnOpmlWithNoTitle()
+        {
+            var slugs = new[] { "garden-hour", "tide-tables", "night-sky-notes" };
+            string opml = "<opml version=\"2.0\"><head/><body><outline text=\"Nature\">"
+                + string.Concat(slugs.Take(2).Select(slug => "<outline type=\"rss\" xmlUrl=\"" + FeedUrl(slug) + "\"/>"))
+                + "</outline><outline type=\"rss\" xmlUrl=\"" + FeedUrl(slugs[2]) + "\"/></body></opml>";
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("alice:alice-pass")));
+                http.PutAsync(Server.BaseAddress + "/subscriptions/alice/alice-laptop.opml", new System.Net.Http.StringContent(opml)).Result.EnsureSuccessStatusCode();
+            }
+            var gpodder = OpenGPodder("alice", "alice-pass");
+            UI(() =>
+            {
+                gpodder.SelectedGPodderDevice = gpodder.GPodderDevices.Single(d => d.Id == "alice-laptop");
+                gpodder.ImportGPodderCommand.Execute(null);
+            });
+            Eventually(() => Subscribed(Locator, slugs), 30);
+        }
+
         private GPodderImportExportViewModel OpenGPodder(string user, string password)
         {
             Eventually(() => Locator.FeedsViewModel.ImportExportCommand.CanExecute(null));

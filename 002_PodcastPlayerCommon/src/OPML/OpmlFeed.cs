@@ -25,7 +25,7 @@ namespace PodcastPlayer.Common.OPML
             }
 
             var headEl = opmlElement.Element("head");
-            if (headEl != null)
+            if (headEl != null && headEl.Element("title") != null)
             {
                 feed.Title = headEl.Element("title").Value;
             }
@@ -34,7 +34,7 @@ namespace PodcastPlayer.Common.OPML
             if (bodyEl != null)
             {
                 feed.Outlines = new List<Outline>();
-                foreach (var outline in bodyEl.Descendants("outline"))
+                foreach (var outline in bodyEl.Elements("outline"))
                 {
                     feed.Outlines.AddRange(GetOutLines(outline));
                 }
@@ -52,7 +52,7 @@ namespace PodcastPlayer.Common.OPML
             List<Outline> outlines = new List<Outline>();
             if (outline.HasElements)
             {
-                foreach (var item in outline.Descendants("outline"))
+                foreach (var item in outline.Elements("outline"))
                 {
                     outlines.AddRange(GetOutLines(item));
                 }
@@ -81,7 +81,8 @@ namespace PodcastPlayer.Common.OPML
             writer.WriteValue(feed.Title);
             writer.WriteEndElement();
             writer.WriteStartElement("dateCreated");
-            writer.WriteValue(feed.DateCreated);
+            if (feed.DateCreated != null)
+                writer.WriteValue(feed.DateCreated);
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.WriteStartElement("body");
@@ -123,7 +124,8 @@ namespace PodcastPlayer.Common.OPML
                         writer.WriteValue(feed.Title);
                         writer.WriteEndElement();
                         writer.WriteStartElement("dateCreated");
-                        writer.WriteValue(feed.DateCreated);
+                        if (feed.DateCreated != null)
+                            writer.WriteValue(feed.DateCreated);
                         writer.WriteEndElement();
                         writer.WriteEndElement();
 
