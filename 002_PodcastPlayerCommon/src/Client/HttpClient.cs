@@ -179,10 +179,10 @@ namespace PodcastPlayer.Common.Client
                     request.EndGetResponse)()
                 .Select(response =>
                 {
-                    var httpResponse = (HttpWebResponse)response;
-
-                    return OpmlFeed.FromXmlStream(response.GetResponseStream());
-                    
+                    using (var httpResponse = (HttpWebResponse)response)
+                    {
+                        return OpmlFeed.FromXmlStream(response.GetResponseStream());
+                    }
                 });   
         }
 
@@ -260,6 +260,7 @@ namespace PodcastPlayer.Common.Client
                                                     {
                                                         BitmapImage bi = new BitmapImage();
 
+                                                        memStream.Position = 0;
                                                         bi.SetSource(memStream);
 
                                                         wb = new WriteableBitmap(bi);

@@ -16,10 +16,9 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapImage : BitmapSource
     {
-        /// <summary>Decodes the whole stream; throws when it holds no image.</summary>
+        /// <summary>Decodes the stream from its current position, as the phone does; throws when it holds no image.</summary>
         public void SetSource(Stream streamSource)
         {
-            streamSource.Position = 0;
             Bitmap = SKBitmap.Decode(streamSource);
             if (Bitmap == null)
                 throw new ArgumentException("The stream holds no image.");
