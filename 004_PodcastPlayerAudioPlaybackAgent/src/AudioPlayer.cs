@@ -109,7 +109,8 @@ namespace PodcastPlayerAudioPlaybackAgent
                             break;
 
                         case PlayState.TrackEnded:
-                            // The track playback has ended.
+                            // The track playback has ended; setting it again makes it ready anew.
+                            _trackReadyEpisodeId = 0;
                             if (audiotag != null && audiotag.CurrentEpisode != null)
                             {
                                 SaveEpisodeFinished(audiotag.CurrentEpisode.EpisodeId);
@@ -479,7 +480,8 @@ namespace PodcastPlayerAudioPlaybackAgent
         {
             if (player.CanSeek)
             {
-                player.Position = player.Position.Add(TimeSpan.FromSeconds(-30.0));
+                TimeSpan position = player.Position.Add(TimeSpan.FromSeconds(-30.0));
+                player.Position = position < TimeSpan.Zero ? TimeSpan.Zero : position;
             }
         }
 

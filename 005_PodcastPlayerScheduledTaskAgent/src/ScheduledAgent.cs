@@ -111,6 +111,7 @@ namespace PodcastPlayerScheduledTaskAgent
                             repository.PodcastFeedRefreshFailed(feedToUpdate.Id, exx.Message);
                         }
                     }
+                    NotifyComplete();
                 },
                 () =>
                 {
@@ -126,6 +127,8 @@ namespace PodcastPlayerScheduledTaskAgent
                         catch(Exception ex)
                         {
                             repository.PodcastFeedRefreshFailed(feedToUpdate.Id, ex.Message);
+                            NotifyComplete();
+                            return;
                         }
                     }
                     

@@ -183,5 +183,21 @@ namespace PodcastPlayer.Tests
             Flush();
             return feeds.Feeds.First(f => f.Uri == FeedUrl(slug));
         }
+
+        /// <summary>Adds the feed by its address and waits for its first refresh to fail.</summary>
+        protected FeedDetailsViewModel AddFailing(string slug)
+        {
+            var feeds = Locator.FeedsViewModel;
+            UI(() => feeds.AddFeedCommand.Execute(null));
+            var search = Locator.SearchFeedsViewModel;
+            UI(() =>
+            {
+                search.SearchText = FeedUrl(slug);
+                search.SearchCommand.Execute(null);
+            });
+            FeedDetailsViewModel feed = null;
+            Eventually(() => (feed = feeds.Feeds.FirstOrDefault(f => f.Uri == FeedUrl(slug))) != null && feed.LastRefreshFailed && !feeds.RefreshRunning);
+            return feed;
+        }
     }
 }

@@ -45,6 +45,14 @@ namespace PodcastPlayer.Tests
             Assert.Empty(ScheduledActionService.GetActions<ScheduledTask>());
         }
 
+        [Fact]
+        public void PeriodicAgent_CompletesWhenItsFeedFails()
+        {
+            var broken = AddFailing("broken-antenna");
+            RunAgent();
+            Assert.Contains("(500)", Locator.PodcastRepository.GetFeed(broken.Id).LastRefreshFailedErrorText);
+        }
+
         private static void RunAgent()
         {
             ScheduledActionService.LaunchForTest("wpodderperiodic", TimeSpan.Zero);

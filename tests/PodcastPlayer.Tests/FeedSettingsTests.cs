@@ -103,22 +103,6 @@ namespace PodcastPlayer.Tests
             Assert.Equal(4, Locator.PodcastRepository.GetFeedEpisodesCount(lounge.Id));
         }
 
-        /// <summary>Adds the feed by its address and waits for its first refresh to fail.</summary>
-        private FeedDetailsViewModel AddFailing(string slug)
-        {
-            var feeds = Locator.FeedsViewModel;
-            UI(() => feeds.AddFeedCommand.Execute(null));
-            var search = Locator.SearchFeedsViewModel;
-            UI(() =>
-            {
-                search.SearchText = FeedUrl(slug);
-                search.SearchCommand.Execute(null);
-            });
-            FeedDetailsViewModel feed = null;
-            Eventually(() => (feed = feeds.Feeds.FirstOrDefault(f => f.Uri == FeedUrl(slug))) != null && feed.LastRefreshFailed && !feeds.RefreshRunning);
-            return feed;
-        }
-
         /// <summary>Opens the feed's page from the feeds page, then its settings.</summary>
         private FeedSettingsViewModel OpenSettings(string uri)
         {

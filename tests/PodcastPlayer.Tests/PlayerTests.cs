@@ -144,6 +144,18 @@ namespace PodcastPlayer.Tests
         }
 
         [Fact]
+        public void PlayNow_PlaysAnEpisodeAgainAfterItEnded()
+        {
+            var feed = OpenFeed("garden-hour");
+            int id = feed.Episodes[3].Id;
+            PlayFromFeed(feed, 3);
+            var player = OpenPlayer();
+            Eventually(() => Stored(id).PlayerState == PodcastEpisode.PodcastEpisodePlayerState.FINISHED && Player.Track == null, 30);
+            TapWhenEnabled(player.PlayCommand);
+            Playing(id);
+        }
+
+        [Fact]
         public void Controls_PlayPauseSeekWithinBoundsAndStopAndResetAfterOk()
         {
             var feed = OpenFeed("garden-hour");
