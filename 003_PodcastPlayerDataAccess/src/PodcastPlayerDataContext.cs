@@ -13,7 +13,7 @@ namespace PodcastPlayer.DataAccess
      */
     public class PodcastPlayerDataContext : DataContext
     {
-        public static readonly DateTime DATETIME_DEFAULT_VALUE = DateTime.Parse("8/7/1983");
+        public static readonly DateTime DATETIME_DEFAULT_VALUE = DateTime.Parse("8/7/1983", System.Globalization.CultureInfo.InvariantCulture);
 
         public PodcastPlayerDataContext() : base("Data Source=isostore:/PodcastPlayer.sdf") { }
 

@@ -123,7 +123,7 @@ namespace PodcastPlayer.DataAccess
             lock(_contextFactory)
             {
                 var feed = GetFeed(feedID);
-                if (feed.EpisodesToKeep != null && feed.EpisodesToKeep > 0)
+                if (feed != null && feed.EpisodesToKeep != null && feed.EpisodesToKeep > 0)
                 {
                     var xy = _dbContext.Episodes.Where(
                                 e => e.PodcastFeed != null && e.PodcastFeed.Id == feedID && e.EpisodeFilePath != "").OrderByDescending(e => e.EpisodeDownloaded).ToList().Skip(feed.EpisodesToKeep.Value);

@@ -41,10 +41,12 @@ namespace PodcastPlayer.Common.Audio
                 {
                     inserted = false;
                 }
-
-                //Vorhandenes l√∂schen, neues immer am Ende
-                RemoveFromNext(tagEpisode.EpisodeId);
-                NextEpisodes.Add(tagEpisode);
+                else
+                {
+                    //Vorhandenes l√∂schen, neues immer am Ende
+                    RemoveFromNext(tagEpisode.EpisodeId);
+                    NextEpisodes.Add(tagEpisode);
+                }
             }
 
             return inserted;

@@ -444,7 +444,7 @@ namespace PodcastPlayer.Common.IsolatedStorage
 
             String filenamePart = parts[parts.Length - 1];
             String[] filenameParts = filenamePart.Split('.');
-            if (filenameParts.Length == 0)
+            if (filenameParts.Length < 2)
             {
                 return null;
             }
