@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Windows;
 using PodcastPlayer.DataAccess.Model;
 using PodcastPlayer.ViewModels;
 using Telerik.Windows.Controls;
@@ -39,6 +40,35 @@ namespace PodcastPlayer.Tests
             Assert.Equal(5, stored.EpisodesToKeep);
             Assert.False(stored.AutomaticUpdate);
             Assert.True(stored.FoolWpCache);
+        }
+
+        [Fact]
+        public void FeedPageAndSettings_OpenSettingsLoadMoreAndSaveOnlyOnceTheirFeedHasLoaded()
+        {
+            var feed = Subscribe("garden-hour");
+            var page = Locator.FeedViewModel;
+            // Each check is queued behind the navigation, so it runs while the page's feed loads.
+            bool openSettings = true, loadMore = true, save = true;
+            UI(() =>
+            {
+                Locator.FeedsViewModel.ItemTapCommand.Execute(new ListBoxItemTapEventArgs(new RadDataBoundListBoxItem(feed)));
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    openSettings = page.OpenFeedSettingsCommand.CanExecute(null);
+                    loadMore = page.LoadMoreEpisodesCommand.CanExecute(null);
+                });
+            });
+            Eventually(() => !page.Loading && page.OpenFeedSettingsCommand.CanExecute(null) && page.LoadMoreEpisodesCommand.CanExecute(null));
+            Assert.False(openSettings);
+            Assert.False(loadMore);
+            var settings = Locator.FeedSettingsViewModel;
+            UI(() =>
+            {
+                page.OpenFeedSettingsCommand.Execute(null);
+                Deployment.Current.Dispatcher.BeginInvoke(() => save = settings.SaveFeedSettingsCommand.CanExecute(null));
+            });
+            Eventually(() => !settings.LoadingFeed && settings.SaveFeedSettingsCommand.CanExecute(null));
+            Assert.False(save);
         }
 
         [Fact]

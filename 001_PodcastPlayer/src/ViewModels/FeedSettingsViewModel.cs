@@ -55,7 +55,7 @@ namespace PodcastPlayer.ViewModels
                                          new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_VIDEO , Value = PodcastFeed.PodcastFeedType.VIDEO },
                                          new FeedTypeItem{ DisplayValue = Localization.Localization.TXT_OTHER , Value = PodcastFeed.PodcastFeedType.OTHER },
                                      };
-            SaveFeedSettingsCommand = new RelayCommand(SaveFeedSettings);
+            SaveFeedSettingsCommand = new RelayCommand(SaveFeedSettings, () => FeedDetailsViewModel != null);
         }
 
         public override void OnNavigatedTo(IDictionary<string, string> navigationArgs)
@@ -150,6 +150,7 @@ namespace PodcastPlayer.ViewModels
             {
                 _feedDetailsViewModel = value;
                 RaisePropertyChanged(() => FeedDetailsViewModel);
+                SaveFeedSettingsCommand.RaiseCanExecuteChanged();
             }
         }
 

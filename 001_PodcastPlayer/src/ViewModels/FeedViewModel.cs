@@ -175,7 +175,11 @@ namespace PodcastPlayer.ViewModels
                 }
             }
 
-            // Handlers are registered here and removed in OnRemovedFromJournal.
+            // Handlers are registered here, once however often the page is entered, and removed in
+            // OnRemovedFromJournal.
+            MessengerInstance.Unregister<EpisodeDownloadStateChangedMessage>(this);
+            MessengerInstance.Unregister<FeedChangedMessage>(this);
+            MessengerInstance.Unregister<AudioPlayerStateChangedMessage>(this);
             MessengerInstance.Register<EpisodeDownloadStateChangedMessage>(this, this.EpisodeDownloadStateChanged);
             MessengerInstance.Register<FeedChangedMessage>(this, this.HandleFeedChanged);
             MessengerInstance.Register<AudioPlayerStateChangedMessage>(this, this.HandleAudioPlayerStateChanged);
@@ -184,9 +188,9 @@ namespace PodcastPlayer.ViewModels
             this.RefreshFeedCommand = new RelayCommand(this.RefreshFeed, this.CanRefreshFeed);
             this.OpenFeedSettingsCommand = new RelayCommand(this.OpenFeedSettings, this.CanOpenFeedSettings);
             this.EpisodeTapCommand = new EpisodeTapCommand(_feedService, _navigationService, _messageService);
-            // The lambda reads FeedDetailsViewModel only when executed, so it needs Initialize to
-            // have set it; the id then equals _feedId.
-            this.LoadMoreEpisodesCommand = new RelayCommand(() => this.LoadMoreEpisodes(this.FeedDetailsViewModel.Id));
+            // The command runs only once Initialize has set FeedDetailsViewModel; the id then
+            // equals _feedId.
+            this.LoadMoreEpisodesCommand = new RelayCommand(() => this.LoadMoreEpisodes(this.FeedDetailsViewModel.Id), () => this.FeedDetailsViewModel != null);
             this.DownloadEpisodeCommand = new RelayCommand<EpisodeDetailsViewModel>(this.DownloadEpisode, this.CanDownloadEpisode);
             this.PlayEpisodeCommand = new RelayCommand<EpisodeDetailsViewModel>(this.PlayEpisode, this.CanPlayEpisode);
             this.PinFeedToStartCommand = new RelayCommand(this.PinFeedToStart);
@@ -279,6 +283,11 @@ namespace PodcastPlayer.ViewModels
             {
                 _feedDetailsViewModel = value;
                 this.RaisePropertyChanged(() => this.FeedDetailsViewModel);
+                if (this.OpenFeedSettingsCommand != null)
+                {
+                    this.OpenFeedSettingsCommand.RaiseCanExecuteChanged();
+                    this.LoadMoreEpisodesCommand.RaiseCanExecuteChanged();
+                }
             }
         }
 
@@ -643,12 +652,12 @@ namespace PodcastPlayer.ViewModels
         }
 
         /// <summary>
-        /// Feed settings can always be opened.
+        /// Feed settings can be opened once the feed has loaded.
         /// </summary>
         /// <returns></returns>
         private bool CanOpenFeedSettings()
         {
-            return true;
+            return this.FeedDetailsViewModel != null;
         }
 
         public ICommand EpisodeTapCommand

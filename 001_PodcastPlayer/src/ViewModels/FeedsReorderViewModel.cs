@@ -41,7 +41,7 @@ namespace PodcastPlayer.ViewModels
 			_feedService = feedService;
 			_navigationService = navigationService;
 
-			SaveReorderCommand = new RelayCommand(SaveReorder);
+			SaveReorderCommand = new RelayCommand(SaveReorder, () => !LoadingFeeds && AudioFeeds != null);
 		}
 
 
