@@ -112,6 +112,19 @@ namespace PodcastPlayer.Tests
             Assert.Equal(ViewUris.DOWNLOADS_PAGE, CurrentPageUri);
         }
 
+        [Fact]
+        public void EpisodePage_LoadsOnReturnWhenItsFirstLoadFailed()
+        {
+            var uri = new Uri(ViewUris.EPISODE_PAGE + "?" + ViewUris.EPISODE_PARAM + "=1", UriKind.Relative);
+            var page = Locator.EpisodeViewModel;
+            UI(() => App.RootFrame.Navigate(uri));
+            Eventually(() => !page.Loading);
+            UI(() => App.RootFrame.GoBack());
+            Subscribe("garden-hour");
+            UI(() => App.RootFrame.Navigate(uri));
+            Eventually(() => !page.Loading && page.EpisodeDetailsViewModel != null && page.EpisodeDetailsViewModel.Id == 1);
+        }
+
         private FeedViewModel OpenFeed(string slug)
         {
             var item = Locator.FeedsViewModel.Feeds.FirstOrDefault(f => f.Uri == FeedUrl(slug)) ?? Subscribe(slug);

@@ -40,6 +40,23 @@ namespace PodcastPlayer.Tests
         }
 
         [Fact]
+        public void EpisodePage_ReQueriesTrashWhenTheQueuedEpisodeStartsPlaying()
+        {
+            var feed = OpenFeed("garden-hour");
+            var page = OpenEpisode(feed, 3);
+            UI(() => page.DownloadEpisodeCommand.Execute(null));
+            Eventually(() => page.EpisodeDetailsViewModel.Downloaded, 30);
+            PlayFromFeed(feed, 0);
+            page = OpenEpisode(feed, 3);
+            UI(() => page.EpisodeToPlaylistCommand.Execute(null));
+            Eventually(() => page.EpisodeDetailsViewModel.InPlaylist && page.TrashEpisodeCommand.CanExecute(null));
+            Flush();
+            bool trashEnabled = true;
+            page.TrashEpisodeCommand.CanExecuteChanged += (sender, e) => trashEnabled = page.TrashEpisodeCommand.CanExecute(null);
+            Eventually(() => page.EpisodeDetailsViewModel.Playing && !trashEnabled, 30);
+        }
+
+        [Fact]
         public void Playlist_MovesPastTheEndsAreRefusedAndMovesOntoTheEndsWork()
         {
             var feed = OpenFeed("garden-hour");

@@ -185,9 +185,9 @@ namespace PodcastPlayer.ViewModels
                 int episodeId = Convert.ToInt32(episodeIdString);
 
                 // Example: viewing episode 42, leaving, then coming back to 42 only resyncs
-                // download and play state; arriving with 43 clears the view and reloads from the
-                // services.
-                if (_episodeId != episodeId)
+                // download and play state; arriving with 43, or with 42 when it has not loaded,
+                // clears the view and reloads from the services.
+                if (_episodeId != episodeId || this.EpisodeDetailsViewModel == null)
                 {
                     _episodeId = episodeId;
 
@@ -329,6 +329,8 @@ namespace PodcastPlayer.ViewModels
                             this.EpisodeDetailsViewModel.InPlaylist = true;
                         }
                     }
+
+                    RaiseCommandCanExecuteChanged();
                 }
             });
         }

@@ -359,6 +359,7 @@ namespace PodcastPlayer.ViewModels
                 {
                     _nextEpisodes = value;
                     RaisePropertyChanged(() => NextEpisodes);
+                    NextEpisodeCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -440,10 +441,10 @@ namespace PodcastPlayer.ViewModels
         {
             // Returns early if a timer already exists, so repeated state messages never stack more
             // than one polling subscription.
-            if (_positionObservable != null) return;
-
             lock (this)
             {
+                if (_positionObservable != null) return;
+
                 // Timer with a zero due time fires at once and then every 500 ms; each tick copies
                 // the service position into the bound properties.
                 _positionObservable = Observable.Timer(TimeSpan.Zero, TimeSpan.FromMilliseconds(500))
