@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Phone.Shell;
 using PodcastPlayer.Common;
@@ -57,6 +58,10 @@ namespace PodcastPlayer.Tests
                 feeds.DeleteFeedListBoxItemCommand.Execute(new RadDataBoundListBoxItem(garden));
             });
             Eventually(() => !feeds.Feeds.Contains(garden) && !garden.Deleting);
+            int requeried = 0;
+            feeds.DeleteFeedListBoxItemCommand.CanExecuteChanged += (sender, e) => requeried++;
+            UI(() => feeds.GetFeedsCommand.Execute(null));
+            Eventually(() => !feeds.LoadingFeeds && requeried >= 2);
 
             Assert.False(repository.FeedWithUriExists(FeedUrl("garden-hour")));
             Assert.Null(repository.GetEpisode(episodeId));
@@ -95,6 +100,13 @@ namespace PodcastPlayer.Tests
             Eventually(() => Feed(id).NewEpisodeCount == 0
                 && Tile(ViewUris.FEEDS_PAGE).Data.Count == 0
                 && Tile(ViewUris.FEEDS_PAGE + "?" + ViewUris.FEED_PARAM + "=" + id).Data.Count == 0);
+
+            UI(() =>
+            {
+                feeds.GetFeedsCommand.Execute(null);
+                Messenger.Default.Send(new PodcastPlayer.Messages.FeedNewEpisodesCountChangedMessage(id));
+            });
+            Eventually(() => !feeds.LoadingFeeds && Feed(id).NewEpisodeCount == 0);
         }
 
         [Fact]
@@ -103,9 +115,16 @@ namespace PodcastPlayer.Tests
             int garden = Subscribe("garden-hour").Id;
             int night = Subscribe("night-sky-notes").Id;
             var feeds = Locator.FeedsViewModel;
-            UI(() => feeds.ReorderFeedsCommand.Execute(null));
             var reorder = Locator.FeedsReorderViewModel;
-            Eventually(() => !reorder.LoadingFeeds);
+            bool savable = true;
+            UI(() =>
+            {
+                feeds.ReorderFeedsCommand.Execute(null);
+                // Queued behind the navigation, so it runs while the lists load.
+                Deployment.Current.Dispatcher.BeginInvoke(() => savable = reorder.SaveReorderCommand.CanExecute(null));
+            });
+            Eventually(() => !reorder.LoadingFeeds && reorder.SaveReorderCommand.CanExecute(null));
+            Assert.False(savable);
             Assert.Equal(new[] { "Night Sky Notes", "The Garden Hour" }, Titles(reorder.AudioFeeds));
 
             // The user drags the second feed to the top, saves and goes back.

@@ -42,6 +42,7 @@ namespace PodcastPlayer.Tests
             });
             Eventually(() => !search.SearchingFeeds && search.SearchResults.Count == 3);
             Assert.Equal(new[] { false, true, false }, search.SearchResults.Select(r => r.InMyFeeds));
+            Assert.Equal(new string('a', 995), new GPodderFeedDetailsViewModel(new PodcastPlayer.Service.GPodderFeed { Description = new string('a', 995) + "\n\n\n\n\n\n\n\n" }).Description);
 
             Answer("cancel", "ok");
             UI(() => search.SelectedSearchResult = search.SearchResults[2]);

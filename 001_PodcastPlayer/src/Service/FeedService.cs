@@ -130,8 +130,8 @@ namespace PodcastPlayer.Service
                                                            // Delete the feed from the local database
                                                            try
                                                            {
-                                                               observer.OnNext(true);
                                                                _podcastRepository.DeleteFeed(feedId);
+                                                               observer.OnNext(true);
                                                            }
                                                            catch (Exception exc)
                                                            {

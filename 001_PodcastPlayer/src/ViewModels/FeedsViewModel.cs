@@ -295,8 +295,13 @@ namespace PodcastPlayer.ViewModels
         {
             int feedId = message.Content;
 
-            FeedDetailsViewModel detailsViewModel = Feeds.Where(feedVM => feedVM.Id == feedId).FirstOrDefault();
-            detailsViewModel.NewEpisodeCount = _feedService.GetFeedNewEpisodesCount(feedId);
+            SmartDispatcher.BeginInvoke(() =>
+            {
+                // A feed not listed, as while the list reloads, gets its count from the reload.
+                FeedDetailsViewModel detailsViewModel = Feeds.Where(feedVM => feedVM.Id == feedId).FirstOrDefault();
+                if (detailsViewModel != null)
+                    detailsViewModel.NewEpisodeCount = _feedService.GetFeedNewEpisodesCount(feedId);
+            });
 
             _tileService.UpdateFeedTileNewCount(feedId);
             _tileService.UpdateMainTileNewCount();
@@ -716,6 +721,11 @@ namespace PodcastPlayer.ViewModels
                                            deleteVM.Deleting = false;
                                        }
 
+                                   },
+                                   ex =>
+                                   {
+                                       _messageService.ShowErrorMessage(Localization.Localization.ERROR_UNEXPECTED, ex.Message);
+                                       deleteVM.Deleting = false;
                                    });
             }
 
@@ -819,6 +829,7 @@ namespace PodcastPlayer.ViewModels
             RefreshFeedsCommand.RaiseCanExecuteChanged();
             ReorderFeedsCommand.RaiseCanExecuteChanged();
             RefreshFeedListBoxItemCommand.RaiseCanExecuteChanged();
+            DeleteFeedListBoxItemCommand.RaiseCanExecuteChanged();
             MarkAllOldFeedListBoxItemCommand.RaiseCanExecuteChanged();
             BuyCommand.RaiseCanExecuteChanged();
             DownloadsCommand.RaiseCanExecuteChanged();

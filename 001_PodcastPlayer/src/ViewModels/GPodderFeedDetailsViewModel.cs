@@ -62,7 +62,8 @@ namespace PodcastPlayer.ViewModels
                 // description can get long so limit to max 1000 chars
                 if (_gpodderFeed.Description != null && _gpodderFeed.Description.Length > 1000)
                 {
-                    return _gpodderFeed.Description.Trim().Substring(0, 1000);
+                    string description = _gpodderFeed.Description.Trim();
+                    return description.Length > 1000 ? description.Substring(0, 1000) : description;
                 }
                 else return _gpodderFeed.Description;
             }

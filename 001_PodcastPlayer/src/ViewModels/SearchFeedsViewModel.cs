@@ -148,6 +148,7 @@ namespace PodcastPlayer.ViewModels
             if (Uri.TryCreate(SearchText, UriKind.Absolute, out resultAsUri))
             {
                 AddingFeed = true;
+                bool added = false;
                 _feedService.AddFeed(SearchText, SearchText, "")
                             .SubscribeOn(Scheduler.Default)
                             .ObserveOnDispatcher()
@@ -159,6 +160,7 @@ namespace PodcastPlayer.ViewModels
                                     // messenger; leaving the page is left to the completion
                                     // handler.
                                     MessengerInstance.Send(new FeedAddedMessage(addResult.Id));
+                                    added = true;
                                     return;
                                 }
                                 
@@ -173,9 +175,9 @@ namespace PodcastPlayer.ViewModels
                                 {
                                     AddingFeed = false;
                                     // Navigation back happens only in the completion handler, so
-                                    // it runs only after the add sequence finishes without an
-                                    // error.
-                                    _navigationService.GoBack();
+                                    // it runs only after the feed was added without an error.
+                                    if (added)
+                                        _navigationService.GoBack();
                                 });
                 return;
             }
