@@ -41,7 +41,7 @@ namespace PodcastPlayer.Service
         /// Created fresh by each Close call that finds the player playing, and signalled by the
         /// state-change handler once it sees Paused.
         /// </summary>
-        private AutoResetEvent _pauseAndCloseAutoResetEvent;
+        private AutoResetEvent _pauseAndCloseAutoResetEvent = new AutoResetEvent(false);
         /// <summary>
         /// Set only by Close just before it pauses; the handler clears it, so an ordinary user
         /// pause never signals the wait handle.
@@ -318,10 +318,10 @@ namespace PodcastPlayer.Service
                                                    // the format service might call close and PlayerState could be invalid
                                                    if (BackgroundAudioPlayer.Instance.PlayerState == PlayState.Playing)
                                                    {
-                                                       // The wait handle and flag are set before Pause is
+                                                       // The wait handle is reset and the flag set before Pause is
                                                        // called, so the handler cannot see Paused before
                                                        // the flag is on.
-                                                       _pauseAndCloseAutoResetEvent = new AutoResetEvent(false);
+                                                       _pauseAndCloseAutoResetEvent.Reset();
                                                        _pauseAndClose = true;
                                                        BackgroundAudioPlayer.Instance.Pause();
                                                        // Blocks the subscribing thread for up to five

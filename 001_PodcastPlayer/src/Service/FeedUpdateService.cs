@@ -142,7 +142,10 @@ namespace PodcastPlayer.Service
                                     Subscribe(feed =>
                                                   {
                                                       // The feed is no longer updating when its listeners re-read it
-                                                      _updating.Remove(nextUpdate);
+                                                      lock (_lock)
+                                                      {
+                                                          _updating.Remove(nextUpdate);
+                                                      }
 
                                                       // Send a message that this feed was updated
                                                       Messenger.Default.Send<FeedChangedMessage>(new FeedChangedMessage(feed.Id));
@@ -150,7 +153,10 @@ namespace PodcastPlayer.Service
                                               (ex) =>
                                                   {
                                                       // Remove the feed from the updating list
-                                                      _updating.Remove(nextUpdate);
+                                                      lock (_lock)
+                                                      {
+                                                          _updating.Remove(nextUpdate);
+                                                      }
 
                                                       // Continue processing the update queue
                                                       CheckUpdateQueue();
@@ -164,7 +170,10 @@ namespace PodcastPlayer.Service
                                               () =>
                                                   {
                                                       // Remove the feed from the updating list
-                                                      _updating.Remove(nextUpdate);
+                                                      lock (_lock)
+                                                      {
+                                                          _updating.Remove(nextUpdate);
+                                                      }
 
                                                       // Continue processing the update queue
                                                       CheckUpdateQueue();

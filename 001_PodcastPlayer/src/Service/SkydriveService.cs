@@ -50,8 +50,9 @@ namespace PodcastPlayer.Service
                 {
                     // The listener is attached before GetAsync runs, so the completion cannot be
                     // missed. Take(1) detaches it after the first GetCompleted event from this
-                    // shared client, so it relies on no other GET being in flight.
-                    Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
+                    // shared client, so it relies on no other GET being in flight; a failed call
+                    // or a subscriber that leaves detaches it too.
+                    var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
                         .Select(obj => obj.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
@@ -104,7 +105,7 @@ namespace PodcastPlayer.Service
                         observer.OnError(ex);
                     }
 
-                    return Disposable.Empty;
+                    return listener;
                 });
         }
 
@@ -116,7 +117,7 @@ namespace PodcastPlayer.Service
             return Observable.Create<SkydriveFile>(
                 observer =>
                 {
-                    Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "PostCompleted")
+                    var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "PostCompleted")
                         .Select(obj => obj.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
@@ -160,7 +161,7 @@ namespace PodcastPlayer.Service
                     }
 
 
-                    return Disposable.Empty;
+                    return listener;
                 });
         }
 
@@ -172,7 +173,7 @@ namespace PodcastPlayer.Service
             return Observable.Create<SkydriveFile>(
                 observer =>
                 {
-                    Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
+                    var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
                         .Select(obj => obj.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
@@ -218,7 +219,7 @@ namespace PodcastPlayer.Service
                     }
 
 
-                    return Disposable.Empty;
+                    return listener;
                 });
         }
 
@@ -227,7 +228,7 @@ namespace PodcastPlayer.Service
             return Observable.Create<OpmlFeed>(
                 observer =>
                 {
-                    Observable.FromEventPattern<LiveDownloadCompletedEventArgs>(_client, "DownloadCompleted")
+                    var listener = Observable.FromEventPattern<LiveDownloadCompletedEventArgs>(_client, "DownloadCompleted")
                         .Select(obj => obj.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
@@ -238,8 +239,11 @@ namespace PodcastPlayer.Service
                                 {
                                     // The whole OPML document is parsed from the downloaded stream
                                     // before the stream is closed, and one feed is emitted.
-                                    var opmlFeed = OpmlFeed.FromXmlStream(args.Result);
-                                    args.Result.Close();
+                                    OpmlFeed opmlFeed;
+                                    using (args.Result)
+                                    {
+                                        opmlFeed = OpmlFeed.FromXmlStream(args.Result);
+                                    }
                                     observer.OnNext(opmlFeed);
                                 }
                                 else
@@ -266,7 +270,7 @@ namespace PodcastPlayer.Service
                     }
 
 
-                    return Disposable.Empty;
+                    return listener;
                 });
 
         }
@@ -276,7 +280,7 @@ namespace PodcastPlayer.Service
             return Observable.Create<SkydriveFile>(
                 observer =>
                 {
-                    Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "UploadCompleted")
+                    var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "UploadCompleted")
                         .Select(obj => obj.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
@@ -319,7 +323,7 @@ namespace PodcastPlayer.Service
                     }
 
 
-                    return Disposable.Empty;
+                    return listener;
                 });
         }
 
