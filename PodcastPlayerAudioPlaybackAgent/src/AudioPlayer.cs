@@ -250,10 +250,10 @@ namespace PodcastPlayerAudioPlaybackAgent
                                             break;
 
                                         case UVCMode.SkipNextTrack:
-                                            int position2 = Convert.ToInt32(player.Position.TotalSeconds);
-                                            if (position2 > 0)
+                                            int position = Convert.ToInt32(player.Position.TotalSeconds);
+                                            if (position > 0)
                                             {
-                                                SaveEpisodePosition(audiotag.CurrentEpisode.EpisodeId, position2);
+                                                SaveEpisodePosition(audiotag.CurrentEpisode.EpisodeId, position);
                                             }
                                             SkipToNext(player, audiotag);
                                             break;

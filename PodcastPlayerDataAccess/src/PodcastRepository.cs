@@ -74,7 +74,7 @@ namespace PodcastPlayer.DataAccess
                     // accessing episode.PodcastFeed means reading feedid from database 
                     // so it is really necessary for caller code (xaml) to read the feedId of the episode in order to GetFeedId
 
-                    var feedId = episode.PodcastFeed;
+                    var feed = episode.PodcastFeed;
                 }
 
                 return episode;
@@ -91,7 +91,7 @@ namespace PodcastPlayer.DataAccess
 
                 if (episode != null)
                 {
-                    var feedDerp = episode.PodcastFeed; // read feedId from episodes feedId
+                    var feed = episode.PodcastFeed; // read feedId from episodes feedId
                 }
 
                 return episode;
@@ -125,13 +125,13 @@ namespace PodcastPlayer.DataAccess
                 var feed = GetFeed(feedID);
                 if (feed != null && feed.EpisodesToKeep != null && feed.EpisodesToKeep > 0)
                 {
-                    var xy = _dbContext.Episodes.Where(
+                    var episodesToCleanUp = _dbContext.Episodes.Where(
                                 e => e.PodcastFeed != null && e.PodcastFeed.Id == feedID && e.EpisodeFilePath != "").OrderByDescending(e => e.EpisodeDownloaded).ToList().Skip(feed.EpisodesToKeep.Value);
                 
-                    if (xy.Count() == 0)
+                    if (episodesToCleanUp.Count() == 0)
                         return null;
                     else
-                        return xy.ToList();
+                        return episodesToCleanUp.ToList();
                 }
                 return null;
             }
@@ -195,7 +195,7 @@ namespace PodcastPlayer.DataAccess
                 foreach(var e in episodes)
                     {
                         // by calling GetFeedId, we read feedId from episodes EpisodesType
-                        var feedId = e.PodcastFeed;
+                        var feed = e.PodcastFeed;
                     }
 
                 return episodes;

@@ -65,10 +65,10 @@ namespace PodcastPlayerScheduledTaskAgent
             }
 
             var feedUri = feedToUpdate.Uri;
-            var useCache = feedToUpdate.FoolWpCache.HasValue &&
+            var foolWpCache = feedToUpdate.FoolWpCache.HasValue &&
                 feedToUpdate.FoolWpCache.Value ? true : false;
 
-            HttpClient.GetRssFeed(feedUri, feedToUpdate.Username, feedToUpdate.Password, useCache)
+            HttpClient.GetRssFeed(feedUri, feedToUpdate.Username, feedToUpdate.Password, foolWpCache)
             .Subscribe(rssfeed =>
                 {
                     using (var repository = new PodcastRepository(contextFactory))

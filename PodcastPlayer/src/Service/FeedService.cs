@@ -213,12 +213,12 @@ namespace PodcastPlayer.Service
                                                         else
                                                         {
                                                             // Asynchronously request the feed describing xml document
-                                                            bool useCache = feed.FoolWpCache.HasValue && ((bool)feed.FoolWpCache);
+                                                            bool foolWpCache = feed.FoolWpCache.HasValue && ((bool)feed.FoolWpCache);
 
                                                             // FoolWpCache is nullable, and null counts as false,
                                                             // so the last argument is true only when the flag is
                                                             // explicitly true.
-                                                            HttpClient.GetRssFeed(feed.Uri, feed.Username, feed.Password, useCache).
+                                                            HttpClient.GetRssFeed(feed.Uri, feed.Username, feed.Password, foolWpCache).
                                                                 Subscribe(rssfeed =>
                                                                             {
                                                                                 // Runs for each RSS document emitted. A failure

@@ -43,7 +43,7 @@ namespace PodcastPlayer.Common.Audio
                 }
                 else
                 {
-                    //Vorhandenes l√∂schen, neues immer am Ende
+                    //Vorhandenes löschen, neues immer am Ende
                     RemoveFromNext(tagEpisode.EpisodeId);
                     NextEpisodes.Add(tagEpisode);
                 }

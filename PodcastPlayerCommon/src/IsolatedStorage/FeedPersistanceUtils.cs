@@ -149,12 +149,12 @@ namespace PodcastPlayer.Common.IsolatedStorage
                         IsolatedStorageUtils.createFolderIfDoesnExist(appFolder, ALBUM_ART_SHARED_FOLDER);
                         IsolatedStorageUtils.createFolderIfDoesnExist(appFolder, FEED_LOGO_SHARED_SHELLCONTENT_FOLDER);
                         IsolatedStorageUtils.deleteFileIfExists(appFolder, DEFAULT_LOGO_ISOLATED_PATH);
-                        StreamResourceInfo albumArtResourceStream = Application.GetResourceStream(new Uri(DEFAULT_LOGO_RESOURCE_PATH, UriKind.Relative));
+                        StreamResourceInfo logoResourceStream = Application.GetResourceStream(new Uri(DEFAULT_LOGO_RESOURCE_PATH, UriKind.Relative));
                         using (var isoFileStream = appFolder.OpenFile(DEFAULT_LOGO_ISOLATED_PATH, FileMode.Create))
                         {
                             using (BinaryWriter binaryWriter = new BinaryWriter(isoFileStream))
                             {
-                                Stream resourceStream = albumArtResourceStream.Stream;
+                                Stream resourceStream = logoResourceStream.Stream;
                                 long totalBytesLen = resourceStream.Length;
                                 byte[] buffer = new byte[32];
                                 int totalBytesRead = 0;
@@ -182,13 +182,13 @@ namespace PodcastPlayer.Common.IsolatedStorage
             {
                 using (IsolatedStorageFile appFolder = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    string or = AudioTagHelper.AudioTagToJson(audioTag);
+                    string json = AudioTagHelper.AudioTagToJson(audioTag);
                     IsolatedStorageUtils.deleteFileIfExists(appFolder, PODCASTPLAYER_AUDIOTAG_PATH);
                     using (IsolatedStorageFileStream fileStream = appFolder.OpenFile(PODCASTPLAYER_AUDIOTAG_PATH, FileMode.CreateNew))
                     {
                         using (StreamWriter fileToWrite = new StreamWriter(fileStream))
                         {
-                            fileToWrite.Write(or);
+                            fileToWrite.Write(json);
                             fileToWrite.Close();
                         }
                     }
@@ -376,11 +376,7 @@ namespace PodcastPlayer.Common.IsolatedStorage
                 return null;
             }
 
-            String fileNameBase = (
-                episodeTitle
-                );
-
-            return translateToFileName(fileNameBase) + PODCASTPLAYER_DESCRIPTION_FILE_TYPE_POSTFIX;
+            return translateToFileName(episodeTitle) + PODCASTPLAYER_DESCRIPTION_FILE_TYPE_POSTFIX;
         }
 
         /// <summary>
@@ -405,18 +401,14 @@ namespace PodcastPlayer.Common.IsolatedStorage
                 fileTypepostfix = "." + fileType;
             }
 
-            String fileNameBase = (
-                episodeTitle
-                );
+            String fileNameBase = episodeTitle;
 
             if (!String.IsNullOrEmpty(episodeUri))
             {
                 fileNameBase += episodeUri.GetHashCode();
             }
 
-            String ret = translateToFileName(fileNameBase) + fileTypepostfix; 
-            return ret;
-            
+            return translateToFileName(fileNameBase) + fileTypepostfix;
         }
 
         /// <summary>

@@ -59,13 +59,12 @@ namespace PodcastPlayer.Common.OPML
             }
             else if (outline.Attribute("xmlUrl") != null && !string.IsNullOrEmpty(outline.Attribute("xmlUrl").Value))
             {
-                Outline outlineTmp = new Outline()
+                outlines.Add(new Outline()
                 {
                     Title = outline.Attribute("title") != null ? outline.Attribute("title").Value : "",
                     Text = outline.Attribute("text") != null ? outline.Attribute("text").Value : "",
                     FeedUri = outline.Attribute("xmlUrl").Value
-                };
-                outlines.Add(outlineTmp);
+                });
             }
             return outlines;
         }

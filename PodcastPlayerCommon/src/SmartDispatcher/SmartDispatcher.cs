@@ -8,16 +8,16 @@ namespace PodcastPlayer.Common.SmartDispatcher
     /// </summary>
     public static class SmartDispatcher
     {
-        public static void BeginInvoke(Action a)
+        public static void BeginInvoke(Action action)
         {
             var dispatcher = Deployment.Current.Dispatcher;
             if (dispatcher.CheckAccess())
             {
-                a();
+                action();
             }
             else
             {
-                dispatcher.BeginInvoke(a);
+                dispatcher.BeginInvoke(action);
             }
         }
     }
