@@ -38,7 +38,7 @@ namespace PodcastPlayer.Service
         private readonly PodcastRepository _podcastRepository;
         private readonly ISettingsService _settingsService;
         /// <summary>
-        /// Created fresh by each Close call that finds the player playing, and signalled by the
+        /// Reset by each Close call that finds the player playing, and signalled by the
         /// state-change handler once it sees Paused.
         /// </summary>
         private AutoResetEvent _pauseAndCloseAutoResetEvent = new AutoResetEvent(false);

@@ -159,12 +159,12 @@ namespace PodcastPlayer.Service {
                                     episode.EpisodeFilePath = fileLocation;
                                     episode.EpisodeDownloaded = DateTime.Now;
 
-                                    EpisodeForegroundTransfer t = _foregroundTransfers.Where(f => f.EpisodeId == episodeId).FirstOrDefault();
-                                    if (t != null) {
+                                    EpisodeForegroundTransfer aTransfer = _foregroundTransfers.Where(f => f.EpisodeId == episodeId).FirstOrDefault();
+                                    if (aTransfer != null) {
                                         // Final size is taken from the last progress report, which
                                         // overrides any size read earlier from the feed.
-                                        episode.EpisodeSizeBytes = t.DownloadState.TotalBytesToReceive;
-                                        _foregroundTransfers.Remove(t);
+                                        episode.EpisodeSizeBytes = aTransfer.DownloadState.TotalBytesToReceive;
+                                        _foregroundTransfers.Remove(aTransfer);
                                     }
 
                                     // Saved before the message goes out, so listeners that reload
@@ -235,9 +235,9 @@ namespace PodcastPlayer.Service {
         /// reported progress yet also yields null, through StateFromDownloadState.
         /// </summary>
         public EpisodeDownloadState GetEpisodeDownloadState(int episodeId) {
-            EpisodeForegroundTransfer aFTansfer = _foregroundTransfers.Where(ft => ft.EpisodeId == episodeId).FirstOrDefault();
-            if (aFTansfer != null) {
-                return StateFromDownloadState(episodeId, aFTansfer.DownloadState);
+            EpisodeForegroundTransfer aTransfer = _foregroundTransfers.Where(ft => ft.EpisodeId == episodeId).FirstOrDefault();
+            if (aTransfer != null) {
+                return StateFromDownloadState(episodeId, aTransfer.DownloadState);
             }
 
             // Here the Tag is compared as a string, so Tag "42" matches episode 42 but a Tag such
@@ -405,9 +405,9 @@ namespace PodcastPlayer.Service {
         /// Deletion failures are ignored so that cleaning up one request never stops processing of
         /// the rest.
         /// </summary>
-        private static void TryDeleteUnCompletedDownload(string downloadString) {
+        private static void TryDeleteUnCompletedDownload(string downloadPath) {
             try {
-                FeedPersistanceUtils.deleteUnCompletedDownload(downloadString);
+                FeedPersistanceUtils.deleteUnCompletedDownload(downloadPath);
             } catch (Exception) {
             }
         }
@@ -499,13 +499,12 @@ namespace PodcastPlayer.Service {
             if (downloadState == null) {
                 return null;
             }
-            EpisodeDownloadState state = new EpisodeDownloadState {
+            return new EpisodeDownloadState {
                 EpisodeId = episodeId,
                 TotalBytesToReceive = downloadState.TotalBytesToReceive,
                 BytesReceived = downloadState.BytesReceived,
                 WaitingState = EpisodeDownloadWaitingState.NOTHING
             };
-            return state;
         }
 
         /// <summary>

@@ -602,7 +602,7 @@ namespace PodcastPlayer.Service
                             HttpClient.DownloadImage(logoUri, path, 202,
                                 feed.Username, feed.Password)
                                 .Subscribe(_ => { },
-                                    (Exception ex) => imageDownloadEvt.Set(),
+                                    ex => imageDownloadEvt.Set(),
                                     () =>
                                     {
                                         _podcastRepository.PodcastFeedLogoDownloaded(feed.Id, path);

@@ -52,7 +52,7 @@ namespace PodcastPlayer.Service
                     // shared client, so it relies on no other GET being in flight; a failed call
                     // or a subscriber that leaves detaches it too.
                     var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
-                        .Select(obj => obj.EventArgs)
+                        .Select(eventPattern => eventPattern.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
                         {
@@ -117,7 +117,7 @@ namespace PodcastPlayer.Service
                 observer =>
                 {
                     var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "PostCompleted")
-                        .Select(obj => obj.EventArgs)
+                        .Select(eventPattern => eventPattern.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
                         {
@@ -173,7 +173,7 @@ namespace PodcastPlayer.Service
                 observer =>
                 {
                     var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "GetCompleted")
-                        .Select(obj => obj.EventArgs)
+                        .Select(eventPattern => eventPattern.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
                         {
@@ -228,7 +228,7 @@ namespace PodcastPlayer.Service
                 observer =>
                 {
                     var listener = Observable.FromEventPattern<LiveDownloadCompletedEventArgs>(_client, "DownloadCompleted")
-                        .Select(obj => obj.EventArgs)
+                        .Select(eventPattern => eventPattern.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
                         {
@@ -280,7 +280,7 @@ namespace PodcastPlayer.Service
                 observer =>
                 {
                     var listener = Observable.FromEventPattern<LiveOperationCompletedEventArgs>(_client, "UploadCompleted")
-                        .Select(obj => obj.EventArgs)
+                        .Select(eventPattern => eventPattern.EventArgs)
                         .Take(1)
                         .Subscribe(args =>
                         {

@@ -204,14 +204,13 @@ namespace PodcastPlayer.Service
         private ShellTile GetFeedTile(int feedId)
         {
             Uri uri = GetFeedTileUri(feedId);
-            ShellTile feedTile = LiveTileHelper.GetTile(uri);
-            return feedTile;
+            return LiveTileHelper.GetTile(uri);
         }
 
         private ShellTile GetMainTile()
         {
-            Uri uriF = GetMainTileUri();
-            return LiveTileHelper.GetTile(uriF);
+            Uri uri = GetMainTileUri();
+            return LiveTileHelper.GetTile(uri);
         }
 
         private Uri GetMainTileUri()
