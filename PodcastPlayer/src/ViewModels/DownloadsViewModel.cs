@@ -229,10 +229,10 @@ namespace PodcastPlayer.ViewModels
             // after all states have arrived; after an error they are not loaded.
             _episodeDownloadService.GetAllEpisodeDownloadStates().SubscribeOn(Scheduler.Default)
                 .ObserveOnDispatcher()
-                .Subscribe((EpisodeDownloadState downloadState) =>
+                .Subscribe(downloadState =>
                 {
                     UpdateEpisodeVMFromDownloadState(downloadState);
-                }, (Exception ex) =>
+                }, ex =>
                 {
                     Loading = false;
                     _messageService.ShowErrorMessage(Localization.Localization.ERROR_UNEXPECTED, ex.Message);
@@ -255,12 +255,12 @@ namespace PodcastPlayer.ViewModels
 
             _feedService.GetDownloadedEpisodes(0).SubscribeOn(Scheduler.Default)
                 .ObserveOnDispatcher()
-                .Subscribe((IList<PodcastEpisode> downloaded) =>
+                .Subscribe(downloaded =>
                 {
-                    this.Downloaded = downloaded.OrderByDescending((PodcastEpisode e) => e.EpisodeDownloaded)
-                        .Select((PodcastEpisode e) => new DownloadedEpisodeDetailsViewModel(e))
+                    this.Downloaded = downloaded.OrderByDescending(e => e.EpisodeDownloaded)
+                        .Select(e => new DownloadedEpisodeDetailsViewModel(e))
                         .ToList();
-                }, (Exception ex) =>
+                }, ex =>
                 {
                     LoadingDownloaded = false;
                     _messageService.ShowErrorMessage(Localization.Localization.ERROR_UNEXPECTED, ex.Message);
@@ -280,8 +280,8 @@ namespace PodcastPlayer.ViewModels
             if (episodeVM == null)
             {
                 _feedService.GetEpisode(downloadState.EpisodeId)
-                    .Select((PodcastEpisode episode) => new EpisodeDetailsViewModel(episode))
-                    .Subscribe((EpisodeDetailsViewModel newEpisodeVM) =>
+                    .Select(episode => new EpisodeDetailsViewModel(episode))
+                    .Subscribe(newEpisodeVM =>
                     {
 
                         newEpisodeVM.RefreshFromEpisodeDownloadState(downloadState);
@@ -332,7 +332,7 @@ namespace PodcastPlayer.ViewModels
         private void TrashSelected()
         {
 
-            IObservable<PodcastEpisode> concatObserver = null;
+            IObservable<PodcastEpisode> concatObservable = null;
             foreach (DownloadedEpisodeDetailsViewModel dvm in Downloaded.Where(dvm => dvm.CheckedForTrash))
             {
 
@@ -345,29 +345,29 @@ namespace PodcastPlayer.ViewModels
                 }
 
                 var trashObservable = _episodeDownloadService.TrashEpisode(dvm.EpisodeID);
-                if (concatObserver == null)
+                if (concatObservable == null)
                 {
-                    concatObserver = trashObservable;
+                    concatObservable = trashObservable;
                 }
                 else
                 {
-                    concatObserver = concatObserver.Concat(trashObservable);
+                    concatObservable = concatObservable.Concat(trashObservable);
                 }
             }
 
             // Null when nothing is checked or every checked episode was skipped; then Trashing
             // stays false and nothing reloads.
-            if (concatObserver != null)
+            if (concatObservable != null)
             {
                 Trashing = true;
 
                 // The work is subscribed on a background scheduler and observed on the dispatcher,
                 // so the bound flags can be set in the callbacks.
-                concatObserver.SubscribeOn(Scheduler.Default)
-                    .ObserveOnDispatcher().Subscribe((PodcastEpisode trashedEpisode) =>
+                concatObservable.SubscribeOn(Scheduler.Default)
+                    .ObserveOnDispatcher().Subscribe(trashedEpisode =>
                 {
                    
-                }, (Exception ex) =>
+                }, ex =>
                 {
                     // After a failure the remaining trashes do not run, multi-select mode stays on
                     // and the list is not reloaded.

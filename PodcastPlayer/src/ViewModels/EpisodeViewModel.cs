@@ -356,9 +356,7 @@ namespace PodcastPlayer.ViewModels
                 .Subscribe(
                 (episode) =>
                 {
-                    var episodeDetailsViewModel = new EpisodeDetailsViewModel(episode);
-
-                    this.EpisodeDetailsViewModel = episodeDetailsViewModel;
+                    this.EpisodeDetailsViewModel = new EpisodeDetailsViewModel(episode);
                     RaiseCommandCanExecuteChanged();
                 },
                 (ex) =>
@@ -444,9 +442,7 @@ namespace PodcastPlayer.ViewModels
                 .Subscribe(
                 (feed) =>
                 {
-                    var feedDetailsViewModel = new FeedDetailsViewModel(feed);
-
-                    this.FeedDetailsViewModel = feedDetailsViewModel;
+                    this.FeedDetailsViewModel = new FeedDetailsViewModel(feed);
                 },
                 (ex) =>
                 {

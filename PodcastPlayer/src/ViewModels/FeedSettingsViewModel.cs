@@ -61,13 +61,13 @@ namespace PodcastPlayer.ViewModels
         public override void OnNavigatedTo(IDictionary<string, string> navigationArgs)
         {
             base.OnNavigatedTo(navigationArgs);
-            string indexStr;
+            string feedIdParam;
             // Without the feed parameter nothing is loaded and FeedDetailsViewModel keeps its
             // current value.
-            if (navigationArgs.TryGetValue(ViewUris.FEED_PARAM, out indexStr))
+            if (navigationArgs.TryGetValue(ViewUris.FEED_PARAM, out feedIdParam))
             {
                 // Convert.ToInt32 throws FormatException when the parameter is not a number.
-                var feedId = Convert.ToInt32(indexStr);
+                var feedId = Convert.ToInt32(feedIdParam);
                 Initialize(feedId);
             }
         }

@@ -700,10 +700,10 @@ namespace PodcastPlayer.ViewModels
             // parameter set.
             if (vm.Playing)
             {
-                string puri = ViewUris.PLAYER_PAGE;
-                puri += "?";
-                puri += ViewUris.PLAYER_PLAY_PARAM + "=" + true;
-                _navigationService.Navigate(new Uri(puri, UriKind.Relative));
+                string playerUri = ViewUris.PLAYER_PAGE;
+                playerUri += "?";
+                playerUri += ViewUris.PLAYER_PLAY_PARAM + "=" + true;
+                _navigationService.Navigate(new Uri(playerUri, UriKind.Relative));
                 return;
             }
             
@@ -982,7 +982,7 @@ namespace PodcastPlayer.ViewModels
                     .ObserveOnDispatcher()
                     .Subscribe(unit =>
                     {
-                        // download state is handled in DownloadStateChangedMessage handler
+                        // download state is handled in EpisodeDownloadStateChangedMessage handler
                         if (this.ExecutingAction)
                         {
                             // The first progress value already clears the busy flag, so the user

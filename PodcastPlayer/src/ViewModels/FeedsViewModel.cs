@@ -107,16 +107,16 @@ namespace PodcastPlayer.ViewModels
             this.IsTrialVersion = _phoneInfoService.IsTrial();
 
             //sort Description definieren
-            SortDescription sdf = new SortDescription("FavouriteIndex", ListSortDirection.Ascending);
-            SortDescription sds = new SortDescription("Title", ListSortDirection.Ascending);
+            SortDescription sortByFavouriteIndex = new SortDescription("FavouriteIndex", ListSortDirection.Ascending);
+            SortDescription sortByTitle = new SortDescription("Title", ListSortDirection.Ascending);
 
             //die CollectionView Source übergeben und die entsprechende Collection Source übergeben
             AudioFeedsView = new CollectionViewSource();
             // Setting Source creates View, so SortDescriptions and Filter can only be attached
             // after this line.
             AudioFeedsView.Source = Feeds;
-            AudioFeedsView.View.SortDescriptions.Add(sdf);
-            AudioFeedsView.View.SortDescriptions.Add(sds);
+            AudioFeedsView.View.SortDescriptions.Add(sortByFavouriteIndex);
+            AudioFeedsView.View.SortDescriptions.Add(sortByTitle);
             // Only feeds whose FeedType is AUDIO pass the filter; items that aren't
             // FeedDetailsViewModel are dropped.
             AudioFeedsView.View.Filter = delegate(object item)
@@ -135,8 +135,8 @@ namespace PodcastPlayer.ViewModels
 
             VideoFeedsView = new CollectionViewSource();
             VideoFeedsView.Source = Feeds;
-            VideoFeedsView.View.SortDescriptions.Add(sdf);
-            VideoFeedsView.View.SortDescriptions.Add(sds);
+            VideoFeedsView.View.SortDescriptions.Add(sortByFavouriteIndex);
+            VideoFeedsView.View.SortDescriptions.Add(sortByTitle);
             // Same filter shape as the audio view, but only VIDEO passes.
             VideoFeedsView.View.Filter = delegate(object item)
             {
@@ -154,8 +154,8 @@ namespace PodcastPlayer.ViewModels
 
             OtherFeedsView = new CollectionViewSource();
             OtherFeedsView.Source = Feeds;
-            OtherFeedsView.View.SortDescriptions.Add(sdf);
-            OtherFeedsView.View.SortDescriptions.Add(sds);
+            OtherFeedsView.View.SortDescriptions.Add(sortByFavouriteIndex);
+            OtherFeedsView.View.SortDescriptions.Add(sortByTitle);
             // OTHER and UNKNOWN pass, so a newly added feed whose type is still
             // being detected appears in this tab.
             OtherFeedsView.View.Filter = delegate(object item)
@@ -195,8 +195,8 @@ namespace PodcastPlayer.ViewModels
                 InitFeedsRefresh();
             }
 
-            string feedId;
-            if (navigationArgs.TryGetValue(ViewUris.FEED_PARAM, out feedId))
+            string feedIdParam;
+            if (navigationArgs.TryGetValue(ViewUris.FEED_PARAM, out feedIdParam))
             {
                 // The key is removed so this dictionary no longer carries the parameter when it is
                 // read again.
@@ -204,18 +204,18 @@ namespace PodcastPlayer.ViewModels
 
                 // Convert.ToInt32 throws FormatException on non-numeric text and yields 0 for
                 // null.
-                int feedID = Convert.ToInt32(feedId);
-                OpenFeedPage(feedID);
+                int feedId = Convert.ToInt32(feedIdParam);
+                OpenFeedPage(feedId);
             }
 
-            string episodeId;
+            string episodeIdParam;
             // If a now-playing episode parameter is present, the player page opens once the key
             // has been removed.
-            if (navigationArgs.TryGetValue(ViewUris.NOW_PLAYING_EPISODE_PARAM, out episodeId))
+            if (navigationArgs.TryGetValue(ViewUris.NOW_PLAYING_EPISODE_PARAM, out episodeIdParam))
             {
                 navigationArgs.Remove(ViewUris.NOW_PLAYING_EPISODE_PARAM);
 
-                int episodenId = Convert.ToInt32(episodeId);
+                int episodeId = Convert.ToInt32(episodeIdParam);
 
                 OpenPlayerPage();
             }
@@ -787,7 +787,7 @@ namespace PodcastPlayer.ViewModels
                         ex => { _messageService.ShowErrorMessage(Localization.Localization.ERROR_UNEXPECTED, ex.Message); },
                         () =>
                         {
-                            //send new value to EpisodeListPage
+                            //send new value to the feeds page
                             Messenger.Default.Send<FeedNewEpisodesCountChangedMessage>(new FeedNewEpisodesCountChangedMessage(feedVM.Id));
                         });
         }

@@ -32,8 +32,8 @@ namespace PodcastPlayer.ViewModels
             if (navigationArgs == null)
                 return null;
             StringBuilder sb = new StringBuilder();
-            foreach (String s in navigationArgs.Keys)
-                sb.Append(s + "=" + navigationArgs[s] + " ");
+            foreach (String key in navigationArgs.Keys)
+                sb.Append(key + "=" + navigationArgs[key] + " ");
             return sb.ToString();
         }
     }

@@ -184,8 +184,7 @@ namespace PodcastPlayer.ViewModels
 
             // Disables SearchCommand until the search completes or fails.
             SearchingFeeds = true;
-            var searchResult = _gpodderService.SearchFeeds(SearchText);
-            searchResult.SubscribeOn(Scheduler.Default)
+            _gpodderService.SearchFeeds(SearchText).SubscribeOn(Scheduler.Default)
                          .ObserveOnDispatcher()
                          .Subscribe(allResults =>
                             { 
@@ -229,14 +228,14 @@ namespace PodcastPlayer.ViewModels
             return !SearchingFeeds && (SearchText != null && SearchText.Length > 0);
         }
 
-        private void AddFeed(GPodderFeedDetailsViewModel add)
+        private void AddFeed(GPodderFeedDetailsViewModel feedToAdd)
         {
             // MessageBox.Show blocks until the user answers; Cancel leaves the feed unadded.
-            var response = MessageBox.Show(add.Title, Localization.Localization.MSG_ADD_TO_FEEDS, MessageBoxButton.OKCancel);
+            var response = MessageBox.Show(feedToAdd.Title, Localization.Localization.MSG_ADD_TO_FEEDS, MessageBoxButton.OKCancel);
             if (response == MessageBoxResult.OK)
             {
                 AddingFeed = true;
-                _feedService.AddFeed(add.Url, add.Title, add.ImageUrl)
+                _feedService.AddFeed(feedToAdd.Url, feedToAdd.Title, feedToAdd.ImageUrl)
                 .SubscribeOn(Scheduler.Default)
                 .ObserveOnDispatcher()
                 .Subscribe(addResult =>
@@ -245,7 +244,7 @@ namespace PodcastPlayer.ViewModels
                     {
                         // Marking the entry as subscribed makes the SelectedSearchResult setter
                         // ignore any later selection of it.
-                        add.InMyFeeds = true;
+                        feedToAdd.InMyFeeds = true;
                         MessengerInstance.Send(new FeedAddedMessage(addResult.Id));
                         return;
                     }

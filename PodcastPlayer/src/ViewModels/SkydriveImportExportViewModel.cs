@@ -420,14 +420,14 @@ namespace PodcastPlayer.ViewModels {
             IObservable<PodcastFeed> source = null;
 
             // perform an observable for each feed to add
-            foreach(var o in opmlFeed.Outlines) {
+            foreach(var outline in opmlFeed.Outlines) {
                 // Chains one AddFeed call per outline with Concat, so feeds are added one after
                 // another in outline order; e.g. outlines A, B, C add A, then B once A completes,
                 // then C.
                 if(source == null)
-                    source = _feedService.AddFeed(o.FeedUri, o.Title, "");
+                    source = _feedService.AddFeed(outline.FeedUri, outline.Title, "");
                 else
-                    source = source.Concat(_feedService.AddFeed(o.FeedUri, o.Title, ""));
+                    source = source.Concat(_feedService.AddFeed(outline.FeedUri, outline.Title, ""));
             }
 
             if(source != null) {

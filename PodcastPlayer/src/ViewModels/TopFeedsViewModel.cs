@@ -134,9 +134,9 @@ namespace PodcastPlayer.ViewModels
         /// <summary>
         /// MessageBox.Show blocks until the user answers. Cancel leaves everything unchanged.
         /// </summary>
-        private void AddFeed(GPodderFeedDetailsViewModel add)
+        private void AddFeed(GPodderFeedDetailsViewModel feedToAdd)
         {
-            MessageBoxResult result = MessageBox.Show(add.Title, Localization.Localization.MSG_ADD_TO_FEEDS, MessageBoxButton.OKCancel);
+            MessageBoxResult result = MessageBox.Show(feedToAdd.Title, Localization.Localization.MSG_ADD_TO_FEEDS, MessageBoxButton.OKCancel);
 
             if (result == MessageBoxResult.OK)
             {
@@ -144,7 +144,7 @@ namespace PodcastPlayer.ViewModels
 
                 // The subscription runs on a background scheduler. Callbacks return to the
                 // dispatcher because they touch bound properties and show messages.
-                _feedService.AddFeed(add.Url, add.Title, add.ImageUrl)
+                _feedService.AddFeed(feedToAdd.Url, feedToAdd.Title, feedToAdd.ImageUrl)
                     .SubscribeOn(Scheduler.Default)
                     .ObserveOnDispatcher()
                     .Subscribe(
@@ -154,7 +154,7 @@ namespace PodcastPlayer.ViewModels
                             // only an error message is shown.
                             if (addResult != null)
                             {
-                                add.InMyFeeds = true;
+                                feedToAdd.InMyFeeds = true;
                                 MessengerInstance.Send<FeedAddedMessage>(new FeedAddedMessage(addResult.Id));
                             }
                             else
